@@ -1,0 +1,557 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
+using System.Data.OleDb;
+using System.Data.Odbc;
+using System.Threading;
+
+using MySql.Data.MySqlClient;
+namespace JaldaRex
+{
+    class Conexiones
+    {
+        private static DbConnection conexionMySQL = new OdbcConnection();
+        private static MySqlConnection cxnMySQL = new MySqlConnection();
+        private static SqlConnection conexionMSSQL = new SqlConnection();
+        private string sNombreBD;
+        internal static string cxnBD = "";
+        internal string mensaje;
+        internal static string TipoBaseDatos = "";
+
+        internal Conexiones()
+        {
+            if (cxnBD.Length > 0)
+            {
+                string tipo = cxnBD.Substring(0, 3).ToUpper();
+
+                switch (tipo)
+                {
+                    case "DSN":
+                        conexionMySQL.ConnectionString = cxnBD;
+                        TipoBaseDatos = "MySQL";
+                        break;
+                    case "DAT":
+                        cxnMySQL.ConnectionString = cxnBD;
+                        TipoBaseDatos = "MySQLNew";
+                        break;
+                    case "SER":
+                        TipoBaseDatos = "MSSQL";
+                        conexionMSSQL.ConnectionString = cxnBD;
+                        break;
+                }
+            }
+        }
+
+        internal void ConexionBD(string conexion)
+        {
+            string conn = conexion;
+            conexionMySQL = null;
+            DbProviderFactory factory = null;
+            factory = System.Data.Common.DbProviderFactories.GetFactory("System.Data.Odbc");
+            conexionMySQL = factory.CreateConnection();
+            conexionMySQL.ConnectionString = conn;
+            try
+            {
+                conexionMySQL.Open();
+                sNombreBD = conexionMySQL.Database.ToString();
+                conexionMySQL.Close();
+            }
+            catch (Exception )
+            {
+                conexionMySQL.Close();
+            }
+        }
+        internal string TestConexion()
+        {
+           
+            try
+            {
+                abreConexion();
+                cerrarConexion();
+                return "S";
+            }
+            catch (Exception )
+            {
+                return "N";
+            }
+        }
+        private void abreConexion()
+        {
+            switch (TipoBaseDatos)
+            {
+                case "MySQL":
+                    conexionMySQL.Open();
+                    while (conexionMySQL.State != ConnectionState.Open) { Thread.Sleep(500); };
+                    break;
+                case "MSSQL":
+                    conexionMSSQL.Open();
+                    while (conexionMSSQL.State != ConnectionState.Open) { Thread.Sleep(500); };
+                    break;
+            }
+        }
+        private void cerrarConexion()
+        {
+            switch (TipoBaseDatos)
+            {
+                case "MySQL":
+                    conexionMySQL.Close();
+                    while (conexionMySQL.State != ConnectionState.Closed) { Thread.Sleep(500); };
+                    break;
+                case "MSSQL":
+                    conexionMSSQL.Close();
+                    while (conexionMSSQL.State != ConnectionState.Closed) { Thread.Sleep(500); };
+                    break;
+            }
+        }
+        internal Boolean ejecuta(string cadena)
+        {
+            mensaje = cadena;
+
+            Boolean blnRespuesta = false;
+            if (cadena.Length >0)
+            {
+                if(TipoBaseDatos == "MySQLNew")
+                {
+                    blnRespuesta = Guarda(cadena);
+                }
+                else
+                {
+                    DbCommand command = null;
+                    switch (TipoBaseDatos)
+                    {
+                        case "MySQL":
+                            command = conexionMySQL.CreateCommand();
+
+                            break;
+                        case "MSSQL":
+                            command = conexionMSSQL.CreateCommand();
+
+                            break;
+                    }
+                    command.CommandText = cadena;
+                    try
+                    {
+                        abreConexion();
+                        command.ExecuteNonQuery();
+                        blnRespuesta = true;
+                    }
+                    catch (Exception error)
+                    {
+                        mensaje = error.Message + " --- " + error.InnerException + " --- " + cadena;
+                        blnRespuesta = false;
+                    }
+                    finally { cerrarConexion(); }
+                }
+            }
+
+            return blnRespuesta;
+        }
+        internal DataTable datatableBD(string sentencia)
+        {
+            DataTable datatable;
+            if (TipoBaseDatos == "MySQLNew")
+            {
+                datatable = DatosDataTableMysql(sentencia);
+            }
+            else
+            {
+                mensaje = sentencia;
+                DbDataAdapter dbadapter;
+                DbProviderFactory factory = null;
+                string namespaceproveedor = "System.Data.";
+                switch (TipoBaseDatos)
+                {
+                    case "MySQL":
+                        namespaceproveedor += "Odbc";
+                        break;
+                    case "MSSQL":
+                        namespaceproveedor += "SqlClient";
+                        break;
+                }
+                factory = System.Data.Common.DbProviderFactories.GetFactory(namespaceproveedor);
+
+                DbCommand command;
+                command = null;
+                command = factory.CreateCommand();
+                command.CommandText = sentencia;
+                switch (TipoBaseDatos)
+                {
+                    case "MySQL":
+                        command.Connection = conexionMySQL;
+                        break;
+                    case "MSSQL":
+                        command.Connection = conexionMSSQL;
+                        break;
+                }
+
+                dbadapter = factory.CreateDataAdapter();
+                dbadapter.SelectCommand = command;
+                datatable = new DataTable();
+                dbadapter.Fill(datatable);
+            }
+            return datatable;
+            
+        }
+        internal string stringValor(string sentencia)
+        {
+            string resultado = "";
+
+
+            DbCommand command; 
+            DbDataReader dataReader;
+
+            if (TipoBaseDatos == "MySQLNew")
+            {
+                resultado = stringMy(sentencia);
+            }
+            else
+            {
+                mensaje = sentencia;
+                command = null;
+                switch (TipoBaseDatos)
+                {
+                    case "MySQL":
+                        command = conexionMySQL.CreateCommand();
+
+                        break;
+                    case "MSSQL":
+                        command = conexionMSSQL.CreateCommand();
+
+                        break;
+                }
+                command.CommandText = sentencia;
+                try
+                {
+                    abreConexion();
+                    dataReader = command.ExecuteReader();
+                    while (dataReader.Read())
+                    {
+                        resultado = dataReader.GetValue(0).ToString();
+                    }
+                }
+
+                catch (Exception )
+                {
+                    resultado = "";
+                }
+                finally { cerrarConexion(); }
+            }
+            
+
+
+            return resultado;
+
+        }
+        private DataTable DatosDataTableMysql(string sentencia)
+        {
+            
+
+            DataTable dt = new DataTable();
+
+            try
+            {
+                using (MySqlConnection cnn = new MySqlConnection(cxnMySQL.ConnectionString))
+                {
+                    if (cnn.State == ConnectionState.Closed)
+                    {
+                        cnn.Open();
+                        while (cnn.State != ConnectionState.Open) { Thread.Sleep(500); };
+                    }
+                    MySqlCommand cmd = new MySqlCommand(sentencia, cnn);
+                    cmd.CommandType = CommandType.Text;
+                    cmd.CommandTimeout = 0;
+                    MySqlDataReader dr = cmd.ExecuteReader();
+                    dt.Load(dr);
+                    if (cnn.State == ConnectionState.Open)
+                    {
+                        cnn.Close();
+                        while (cnn.State != ConnectionState.Closed) { Thread.Sleep(500); };
+                    }
+
+                    cnn.Dispose();
+                }
+            }
+            catch (Exception )
+            { }
+            return dt;
+        }
+        private string stringMy(string sentencia)
+        {
+
+            string resultado = "";
+            try
+            {
+                using (MySqlConnection cnn = new MySqlConnection(cxnMySQL.ConnectionString))
+                {
+                    if (cnn.State == ConnectionState.Closed)
+                    {
+                        cnn.Open();
+                        while (cnn.State != ConnectionState.Open) { Thread.Sleep(500); };
+                    }
+                    MySqlCommand cmd = new MySqlCommand(sentencia, cnn);
+                    cmd.CommandType = CommandType.Text;
+                    cmd.CommandTimeout = 0;
+                    MySqlDataReader dr = cmd.ExecuteReader();
+                    while (dr.Read())
+                    {
+
+                        resultado = dr.GetValue(0).ToString();
+                    }
+
+                    
+                    if (cnn.State == ConnectionState.Open)
+                    {
+                        cnn.Close();
+                        while (cnn.State != ConnectionState.Closed) { Thread.Sleep(500); };
+                    }
+
+                    cnn.Dispose();
+                }
+
+            }
+            catch (Exception )
+            {
+            }
+            return resultado;
+
+        }
+        private bool Guarda(string sentencia)
+        {
+            bool guardado = false;
+            try
+            {
+                using (MySqlConnection cnn = new MySqlConnection(cxnMySQL.ConnectionString))
+                {
+                    if (cnn.State == ConnectionState.Closed)
+                    {
+                        cnn.Open();
+                        while (cnn.State != ConnectionState.Open) { Thread.Sleep(500); };
+                    }
+                    MySqlCommand cmd = new MySqlCommand(sentencia, cnn);
+                    cmd.CommandType = CommandType.Text;
+                    MySqlDataReader dr = cmd.ExecuteReader();
+                    if (cnn.State == ConnectionState.Open)
+                    {
+                        cnn.Close();
+                        while (cnn.State != ConnectionState.Closed) { Thread.Sleep(500); };
+                    }
+                    MySqlConnection.ClearPool(cnn);
+                }
+
+                guardado = true;
+            }
+            catch (Exception )
+            {
+                guardado = false;
+            }
+            
+            return guardado;
+        }
+        public static string sCadenaDeConexionGlobal1 = "";
+        public static string sMensajeDeError1 = "";
+
+        public static DbConnection Conexion1(String sCadenaDeConexion)
+        {
+            DbConnection cnn;
+            byte bytManejadorBDEmpresas = 0;
+            bytManejadorBDEmpresas = DevuelveManejadorBaseDeDatos1(sCadenaDeConexion);
+            cnn = Conexion1(sCadenaDeConexion, bytManejadorBDEmpresas);
+
+            return cnn;
+        }
+
+        public static DbConnection Conexion1(String sCadenaDeConexion, byte bytManejadorBDEmpresas)
+        {
+            DbConnection cnn = null;
+            DbProviderFactory factory = null;
+
+            if (bytManejadorBDEmpresas == 0)
+                bytManejadorBDEmpresas = DevuelveManejadorBaseDeDatos1(sCadenaDeConexion);
+
+            if (bytManejadorBDEmpresas == 3)
+            {
+                var sCadenaEnSQLClient = "";
+                var sServidor = "";
+                var sMascara = "";
+                var sMiseguridad = "";
+                var sUsuarioClave = "";
+                if (!sCadenaDeConexion.StartsWith("Server="))
+                {
+                    var sSubcadenas = sCadenaDeConexion.Split(';');
+                    if (sSubcadenas.Length >= 6)
+                    {
+                        // es SQL Server
+                        sServidor = sSubcadenas[0].Substring(13, sSubcadenas[0].Length - 13);
+                        sMiseguridad = sSubcadenas[4].Substring(1);
+                        sMascara = sSubcadenas[3].Substring(1);
+                        var sUsuarioClaveTemporal = sSubcadenas[1];
+                        var sUsuarioClaveTemporales = sUsuarioClaveTemporal.Split('=');
+                        sUsuarioClave = sSubcadenas[1].Substring(sUsuarioClaveTemporales[0].Length + 1);
+                        sCadenaEnSQLClient = "Server=" + sServidor + ";" + sMiseguridad + ";Persist Security Info=False;" + sMascara + ";Password=" +
+                           sUsuarioClave + ";";
+                    }
+                    else
+                    {
+                        {
+                            sCadenaEnSQLClient = "Server=" + sServidor + ";" + sMiseguridad + ";Trusted_Connection=Yes;";
+                        }
+                    }
+                }
+                else
+                {
+                    sCadenaEnSQLClient = sCadenaDeConexion;
+                }
+                sCadenaDeConexion = sCadenaEnSQLClient;
+            }
+
+            try
+            {
+                factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado1(bytManejadorBDEmpresas));
+                cnn = factory.CreateConnection();
+                cnn.ConnectionString = sCadenaDeConexion;
+                cnn.Open();
+            }
+            catch (Exception ex)
+            {
+                if ((cnn != null))
+                    cnn = null;
+                sMensajeDeError1 = ex.ToString();
+            }
+            sCadenaDeConexionGlobal1 = sCadenaDeConexion;
+
+            return cnn;
+        }
+
+        public static byte DevuelveManejadorBaseDeDatos1(string sCadenaDeConexion)
+        {
+            byte bytManejadorBaseDeDatos = 0;
+            if (sCadenaDeConexion.StartsWith("Provider=Microsoft.Jet.OLEDB"))
+            {
+                bytManejadorBaseDeDatos = 2;
+            }
+            else if (sCadenaDeConexion.StartsWith("DSN="))
+            {
+                bytManejadorBaseDeDatos = 4;
+            }
+            else
+            {
+                bytManejadorBaseDeDatos = 3;
+            }
+            return bytManejadorBaseDeDatos;
+        }
+
+        public static string ManejadorSeleccionado1(byte bytManejadorBaseDeDatos)
+        {
+            string sManejadorSeleccionado = "";
+            switch (bytManejadorBaseDeDatos)
+            {
+                case 2:
+                    sManejadorSeleccionado = "System.Data.OleDb";
+                    break;
+                case 3:
+                    sManejadorSeleccionado = "System.Data.SqlClient";
+                    break;
+                case 4:
+                    sManejadorSeleccionado = "System.Data.Odbc";
+                    break;
+            }
+            return sManejadorSeleccionado;
+        }
+
+        public static DbDataReader DevuelveDataReader1(DbConnection cnxBaseDatos, string sSentencia)
+        {
+            DbDataReader drdBaseDatos;
+            DbProviderFactory factory = null;
+            byte bytManejador = 0;
+            bytManejador = DevuelveManejadorBaseDeDatos1(cnxBaseDatos.ConnectionString);
+
+            factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado1(bytManejador));
+            var cmdComando1 = factory.CreateCommand();
+            cmdComando1.CommandText = sSentencia;
+            cmdComando1.Connection = cnxBaseDatos;
+            drdBaseDatos = cmdComando1.ExecuteReader();
+            cmdComando1.Dispose();
+            return drdBaseDatos;
+        }
+
+        public static DataTable DevuelveDataTable1(DbConnection cnxBaseDatos, string sSentencia)
+        {
+            DbDataAdapter dbaAdaptador;
+            DataTable dtDataTable;
+
+            DbProviderFactory factory = null;
+            byte bytManejador = 0;
+            bytManejador = DevuelveManejadorBaseDeDatos1(cnxBaseDatos.ConnectionString);
+
+            factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado1(bytManejador));
+
+            
+            var cmdComando1 = factory.CreateCommand();
+            cmdComando1.CommandText = sSentencia;
+            cmdComando1.Connection = cnxBaseDatos;
+            dbaAdaptador = factory.CreateDataAdapter();
+            dbaAdaptador.SelectCommand = cmdComando1;
+            dtDataTable = new DataTable();
+            dbaAdaptador.Fill(dtDataTable);
+            cmdComando1.Dispose();
+            
+            return dtDataTable;
+        }
+
+        public static string DevuelveValorConSentencia1(DbConnection cnxBaseDatos, string sSentencia)
+        {
+            var cmdCommand = cnxBaseDatos.CreateCommand();
+            cmdCommand.CommandText = sSentencia;
+            var drdLector = cmdCommand.ExecuteReader();
+ 
+            string sValor;
+            string sValorDevuelto = "";
+            sValor = "";
+            if (drdLector.HasRows)
+            {
+                while (drdLector.Read())
+                {
+                    sValor = drdLector.GetValue(0).ToString();
+                }
+                sValorDevuelto = sValor;
+            }
+            drdLector.Close();
+            drdLector.Dispose();
+            cmdCommand.Dispose();
+            return sValorDevuelto;
+        }
+        public static bool EjecutaSentencia1(DbConnection cnxBaseDatos, string sSentencia)
+        {
+            int iRegistrosAfectados = 0;
+            return EjecutaSentencia1(cnxBaseDatos, sSentencia, ref iRegistrosAfectados);
+        }
+        public static bool EjecutaSentencia1(DbConnection cnxBaseDatos, string sSentencia, ref int iRegistrosAfectados)
+        {
+            DbDataReader drdTemporal1;
+            bool bytRegresaValor = false;
+            if (sSentencia != "")
+            {
+                var cmdCommand = cnxBaseDatos.CreateCommand();
+                cmdCommand.CommandText = sSentencia;
+                try
+                {
+                    drdTemporal1 = cmdCommand.ExecuteReader();
+                    iRegistrosAfectados = drdTemporal1.RecordsAffected;
+                    bytRegresaValor = true;
+                    drdTemporal1.Close();
+                    drdTemporal1.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    iRegistrosAfectados = 0;
+                    bytRegresaValor = false;
+                    sMensajeDeError1 = ex.ToString();
+                }
+                cmdCommand.Dispose();
+            }
+            return bytRegresaValor;
+        }
+
+    }
+}
