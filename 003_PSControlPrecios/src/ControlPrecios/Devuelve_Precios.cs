@@ -645,8 +645,7 @@ namespace PS_ControlPrecios
             sUnidadActual = UnidadDeSalida;
 
 			//métodos para el calculo
-            PacificSoftDLL.PacificSoft DelfinDLL1 = (PacificSoftDLL.PacificSoft)(Activator.CreateInstance(Marshal.
-                GetTypeFromCLSID(new Guid("E52F4E81-CFFB-11D3-9A1A-525405F3B46F"))));
+            PacificSoftDLL.PacificSoft DelfinDLL1 = new PacificSoftDLL.PacificSoft();
             DelfinDLL1.EvalInicia();
             	
 			// símbolos para evaluador estándar
@@ -959,8 +958,7 @@ namespace PS_ControlPrecios
                 sFechaUltimaPagoEvaluador = "";
 
 				//definir símbolos para el cálculo del evaluador estándar				                
-                PacificSoftDLL.PacificSoft DelfinDLL1 = (PacificSoftDLL.PacificSoft)(Activator.CreateInstance(Marshal.
-                    GetTypeFromCLSID(new Guid("E52F4E81-CFFB-11D3-9A1A-525405F3B46F"))));
+                PacificSoftDLL.PacificSoft DelfinDLL1 = new PacificSoftDLL.PacificSoft();
                 DelfinDLL1.EvalInicia();
 				DelfinDLL1.EvalModificarSimbolo(ref sImp1Simbolo, ref sPorcentajeImp1);
 				DelfinDLL1.EvalModificarSimbolo(ref sImp2Simbolo, ref sPorcentajeImp2);
@@ -1354,8 +1352,7 @@ namespace PS_ControlPrecios
 	
 			
 			// métodos para el calculo
-            PacificSoftDLL.PacificSoft DelfinDLL1 = (PacificSoftDLL.PacificSoft)(Activator.CreateInstance(Marshal.
-					GetTypeFromCLSID(new Guid("E52F4E81-CFFB-11D3-9A1A-525405F3B46F"))));
+            PacificSoftDLL.PacificSoft DelfinDLL1 = new PacificSoftDLL.PacificSoft();
             DelfinDLL1.EvalInicia();
 			
             // añadir símbolos para evaluador estándar

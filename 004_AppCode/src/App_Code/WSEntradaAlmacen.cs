@@ -10,6 +10,7 @@ using PS_ControlPrecios;
 using DalriRio;
 using Newtonsoft.Json;
 using MySql.Data.MySqlClient;
+using clsBaseDatos = JaldaRex.Conexiones;
 
 public class WSEntradaAlmacen : IWSEntradaAlmacen
 {

@@ -17,7 +17,8 @@ namespace DalriRio
         {
             Modulo_PuntoDeVenta = 1,
             Modulo_ComprasPresupuestos = 2,
-            Modulo_GastosTesoreria = 3
+            Modulo_GastosTesoreria = 3,
+            Concepto = Modulo_PuntoDeVenta
         }
 
         public enum TipoDeFolioRutas
@@ -152,7 +153,7 @@ namespace DalriRio
                         bool Incrementar, 
                         string CodigoDeConcepto,
                         int CodigoDeEmpresa, 
-                        bool FacturarPorEmpresa)
+                        bool FacturarPorEmpresa = false)
         {
             var FolioDeConcepto = "";
             bool IncCom = true;

@@ -15,7 +15,7 @@ namespace JaldaRex
         private static MySqlConnection cxnMySQL = new MySqlConnection();
         private static SqlConnection conexionMSSQL = new SqlConnection();
         private string sNombreBD;
-        internal static string cxnBD = "";
+        internal static string cxnBD = System.Configuration.ConfigurationManager.AppSettings["connStringMySQL"] ?? "";
         internal string mensaje;
         internal static string TipoBaseDatos = "";
 
@@ -273,7 +273,7 @@ namespace JaldaRex
                 }
             }
             catch (Exception )
-            { }
+            { throw; }
             return dt;
         }
         private string stringMy(string sentencia)
