@@ -56,5 +56,6 @@ iniciar_bd() {
 }
 
 detener_bd() {
-    mariadb-admin --socket="$1/mariadb.sock" -uroot shutdown >/dev/null 2>&1 || true
+    mariadb-admin --socket="$1/mariadb.sock" -uroot shutdown >/dev/null 2>&1 ||
+        kill "$(cat "$1/mariadb.pid" 2>/dev/null)" 2>/dev/null || true
 }

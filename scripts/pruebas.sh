@@ -8,7 +8,7 @@ instalar mono-complete mariadb-server
 compilar
 
 carpeta=$(mktemp -d)
-trap 'detener_bd "$carpeta"; rm -rf "$carpeta"' EXIT
+trap 'detener_bd "$carpeta/bd"; rm -rf "$carpeta"' EXIT
 puerto=$(puerto_libre)
 iniciar_bd "$carpeta/bd" "$puerto"
 

@@ -572,7 +572,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             {
                 // SI SE HIZO EL INSERT EN LA TABLA
                 objFoliacion.DevuelveFolioConcepto(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM", 1);
-                sFolioGeneral = objFoliacion.DevuelveFolioGeneral(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM");
+                objFoliacion.DevuelveFolioGeneral(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM");
                 nummov = Convert.ToInt32("0" + clsBD.stringValor("SELECT NUM_MOV FROM tblGralAlmacen WHERE REF_MOV ='" + sFolioConceptoGenerar + "';"));
                 iRegFolio = 1;
 
