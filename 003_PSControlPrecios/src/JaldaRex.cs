@@ -67,7 +67,7 @@ namespace JaldaRex
             }
             else
             {
-                if (sCadenaDeConexion.StartsWith("DSN="))
+                if (sCadenaDeConexion.StartsWith("DSN=") || sCadenaDeConexion.StartsWith("Data"))
                 {
                     bytManejadorBaseDeDatos = 4;            //MYSQL.
                 }

@@ -463,7 +463,7 @@ namespace PS_ControlPrecios
             else
             {
                 PrecioBase_TEMP = Math.Round((PrecioFijo_TEMP / (1 + PorcImp2_TEMP)), 4); // precio base
-                PrecioBase_TEMP = Math.Round((PrecioFijo_TEMP / (1 + PorcImp1_TEMP)), 4); // precio base
+                PrecioBase_TEMP = Math.Round((PrecioBase_TEMP / (1 + PorcImp1_TEMP)), 4); // precio base
                 Impuesto1_TEMP = Math.Round((PrecioBase_TEMP * PorcImp1_TEMP), 4); // impuesto 1
                 Impuesto2_TEMP = Math.Round(((PrecioBase_TEMP + Impuesto1_TEMP) * PorcImp2_TEMP), 4); // impuesto 2
             }
@@ -477,7 +477,7 @@ namespace PS_ControlPrecios
 
             PoliticasPrecios clsPolPreciosImpuestos = new PoliticasPrecios();
 
-            if (CodImpuesto1 == -1 || iCodigoImpuesto2 == -1)
+            if (CodImpuesto1 == -1 || CodImpuesto2 == -1)
             {
                 bRegresaResultado = clsPolPreciosImpuestos.RecalcularPrecioPorParametros(CadenaDeConexion, CodigoDeArticulo,
                     PrecioBase_TEMP, PrecioFijo_TEMP, ImpuestoPorImporte);
@@ -485,7 +485,7 @@ namespace PS_ControlPrecios
             else
             {
                 bRegresaResultado = clsPolPreciosImpuestos.RecalcularPrecioPorParametros(CadenaDeConexion, PrecioBase_TEMP,
-                    PrecioFijo_TEMP, ImpuestoPorImporte, iCodigoImpuesto1, iCodigoImpuesto2);
+                    PrecioFijo_TEMP, ImpuestoPorImporte, CodImpuesto1, CodImpuesto2);
             }
 
             cPrecioSinImpuesto = clsPolPreciosImpuestos.PrecioSinImpuesto;

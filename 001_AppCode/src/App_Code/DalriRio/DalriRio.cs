@@ -253,6 +253,7 @@ namespace DalriRio
                 
                 ok = FolioTemporal.Length > 0;
                 if ( ok ) FolioEmpresa = CodigoDeSucursal + CodigoDeConcepto + FolioTemporal;
+                FolioDeConcepto = FolioEmpresa;
             }
 
             //SEGUNDO, SE TOMA EL CONSECUTIVO GENERAL DE LA TABLA DE CONCEPTOS

@@ -331,7 +331,7 @@ namespace PS_Articulos
 				if (dtMagnificador.Rows.Count!=0)
 					for (int i=0;i<dtMagnificador.Rows.Count;i++)
 					{
-						if (dtMagnificador.Rows[0]["COD_ART"].ToString() != CodigoDelSegmentable)
+						if (dtMagnificador.Rows[i]["COD_ART"].ToString() != CodigoDelSegmentable)
 						{
 							bCodigoValido = false;							
 							sMensajeDevuelto = "El artículo es segmento de otro segmentable";
