@@ -1058,7 +1058,7 @@ namespace PS_ControlPrecios
                         if (CantidadDeArticulo > 1)
                         {                        
                             tblPreVol = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_ART,PRE_IVA,CAN_VOL FROM tblPrecVolum WHERE COD1_ART='" + 
-                                sCodigoPrincipal + "' AND COD_UND='" + UnidadSalida + "' ORDER BY CAN_VOL DESC;");
+                                sCodigoPrincipal + "' AND COD_UND='" + UnidadSalida + "' ORDER BY CAN_VOL;");
                             if ((tblPreVol.Rows.Count != 0) && (CantidadDeArticulo >= Convert.ToDecimal(tblPreVol.Rows[0]["CAN_VOL"].ToString())))
                             {
                                 cPrecioVolumen = Convert.ToDecimal(tblPreVol.Rows[0]["PRE_ART"].ToString()) *
