@@ -32,7 +32,6 @@ namespace PacificSoftDLL
         public void EvalInicia()
         {
             dicSimbolos.Clear();
-            EvalInitLex(ref sTexto);
         }
 
         public void EvalModificarSimbolo(ref string Simbolo, ref string Valor)
