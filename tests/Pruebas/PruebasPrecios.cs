@@ -206,15 +206,15 @@ namespace Pruebas
         public void ActualizarPreciosDesdeRecepcionAgregaLasOtrasListas()
         {
             BaseDatos.Ejecuta("UPDATE tblParametrosGenerales SET ACT_PRECOM = 1;");
-            var arreglo = new string[12, 2];
-            foreach (var renglon in new[] { new[] { "ART1", "80" }, new[] { "LIC", "60" } })
+            var renglones = new[] { new[] { "ART1", "80" }, new[] { "LIC", "60" } };
+            var arreglo = new string[12, renglones.Length];
+            for (int i = 0; i < renglones.Length; i++)
             {
-                int i = renglon[0] == "ART1" ? 0 : 1;
-                arreglo[0, i] = renglon[0];
+                arreglo[0, i] = renglones[i][0];
                 arreglo[1, i] = "PZA";
                 arreglo[2, i] = "5";
-                arreglo[3, i] = renglon[1];
-                arreglo[11, i] = renglon[1];
+                arreglo[3, i] = renglones[i][1];
+                arreglo[11, i] = renglones[i][1];
             }
 
             new ControlPrecios().ActualizarPreciosDesdeRecepcion(cadena, ref arreglo);
