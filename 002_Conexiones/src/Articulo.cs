@@ -314,7 +314,7 @@ namespace PS_Articulos
 			if (TABLA.Rows.Count != 0)
 			{
 				cPorImpuesto1 = System.Convert.ToDecimal(TABLA.Rows[0]["POR_IMP"].ToString());
-				if (System.Convert.ToByte(TABLA.Rows[0]["GRAVA_IMP"].ToString()) == 0)
+				if (System.Convert.ToByte(TABLA.Rows[0]["GRAVA_IMP"].ToString()) != 0)
 				{
 					bImp1Gravable = true;
 				}

@@ -129,7 +129,8 @@ namespace Pruebas
         {
             BaseDatos.Ejecuta("INSERT INTO tblGralAlmacen (REF_MOV, CON_GRL) VALUES ('E1', 'EALM');" +
                 "INSERT INTO tblRenAlmacen (REF_MOV, COD1_ART) VALUES ('E1', 'ART1');" +
-                "INSERT INTO tblRenVentas VALUES ('SERV');");
+                "INSERT INTO tblRenVentas VALUES ('SERV');" +
+                "INSERT INTO tblComprasRen VALUES ('ART1');");
 
             Assert.True(validacion.ValidarMovimientos(cadena, "ART1", Movimientos.Hay_EntradasDeAlmacen));
             Assert.Equal("El Artículo tiene movimientos registrados", validacion.MensajeDevuelto);
@@ -138,6 +139,8 @@ namespace Pruebas
             Assert.True(validacion.ValidarMovimientos(cadena, "SERV", Movimientos.Hay_Ventas));
             Assert.False(validacion.ValidarMovimientos(cadena, "SERV", Movimientos.Hay_MovimientosDeAlmacen));
             Assert.False(validacion.ValidarMovimientos(cadena, "MAG1", Movimientos.Hay_Compras));
+            // Los movimientos guardan el código principal: un código extra se busca como ART1
+            Assert.True(validacion.ValidarMovimientos(cadena, "JABON", Movimientos.Hay_Compras));
         }
 
         [Fact]

@@ -116,6 +116,15 @@ namespace Pruebas
         }
 
         [Fact]
+        public void DevuelvePrecioConImpuesto1GravadoPorElImpuesto2()
+        {
+            // El impuesto 1 de LIC (código 2, GRAVA_IMP 1) lo grava el IEPS del 10 %: 100 * 1.16 * 1.1 = 127.6
+            Assert.Equal(0, Precio("", "LIC", 1, "PZA", 1, false));
+            Assert.Equal(100m, precios.PrecioSinImpuestos);
+            Assert.Equal(127.6m, precios.PrecioConImpuestos);
+        }
+
+        [Fact]
         public void DevuelvePrecioPorVolumen()
         {
             BaseDatos.Ejecuta("INSERT INTO tblPrecVolum VALUES ('ART1', 'PZA', 5, 8, 9.28), ('ART1', 'PZA', 10, 7, 8.12);");

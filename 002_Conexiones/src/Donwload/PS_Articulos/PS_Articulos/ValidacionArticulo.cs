@@ -716,7 +716,7 @@ namespace PS_Articulos
 			sCodigoArticulo = CodigoDeArticulo;
 			sCodigoPpalArticulo = CodigoPrincipalArticulo(CadenaDeConexion, sCodigoArticulo);
 
-			string sCodigoEscapado = EscaparValor(sCodigoArticulo);
+			string sCodigoEscapado = EscaparValor(sCodigoPpalArticulo);
 
 			switch (Convert.ToInt16(OpcionDeValidacion))
 			{
