@@ -155,7 +155,7 @@ namespace Pruebas
             BaseDatos.Ejecuta("INSERT INTO tblCatArticulos (COD1_ART, DES1_ART, COD_IMP) VALUES ('ART2', 'Cepillo', 1);" +
                 "INSERT INTO tblUndCosPreArt (COD_UND, COD1_ART, EQV_UND) VALUES ('PZA', 'ART2', 1);" +
                 "INSERT INTO tblExiPorAlmacen VALUES ('ART2', 'A1', 0);" +
-                "INSERT INTO tblPrecios (COD1_ART, COD_UND, COD_LISTA, PRE_ART, PRE_IVA) VALUES ('ART2', 'PZA', 1, 23.2, 23.2);");
+                "INSERT INTO tblPrecios (COD1_ART, COD_UND, COD_LISTA, PRE_ART, PRE_IVA) VALUES ('ART2', 'PZA', 1, 20, 23.2);");
 
             var primera = JObject.Parse(servicio.EntradaAlmacen("{\"cod_alm\":\"A1\",\"cod_usu\":\"ALM\",\"Articulo\":[" +
                 "{\"cod_art\":\"ART1\",\"cantidad\":\"10\",\"unidad\":\"PZA\",\"costo\":8,\"pre_uni\":\"17.4\"}," +

@@ -672,7 +672,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                 //Precio de venta
                 if (Convert.ToDecimal(itemRenglon.pre_uni) == 0)
                 {
-                    itemRenglon.pre_uni = clsBD.stringValor("SELECT PRE_ART  FROM tblPrecios WHERE  COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND COD_UND = '" + TextoSql(itemRenglon.unidad) + "' AND COD_LISTA=1;");
+                    itemRenglon.pre_uni = clsBD.stringValor("SELECT PRE_IVA  FROM tblPrecios WHERE  COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND COD_UND = '" + TextoSql(itemRenglon.unidad) + "' AND COD_LISTA=1;");
                 }
                 CalculaPrecios_Impuestos(itemRenglon.cod_art, Convert.ToDecimal(itemRenglon.pre_uni), cTasa, cPorcentajeImpuesto1, cPorcentajeImpuesto2,
                                               bImpuesto1Gravable, bImpuesto1Integrado, bImpuesto2Integrado, iCodImpuesto1, iCodImpuesto2);
