@@ -6,7 +6,7 @@ set -euo pipefail
 source "$(dirname "$0")/comun.sh"
 source "$raiz/ajustes.conf"
 
-instalar mono-complete mariadb-server mono-fastcgi-server4 nginx-light
+instalar mono-complete mariadb-server mono-fastcgi-server4 nginx-light curl
 compilar
 
 ejecucion=$(cd "$raiz" && mkdir -p "$CARPETA_EJECUCION" && cd "$CARPETA_EJECUCION" && pwd)
@@ -51,5 +51,11 @@ fastcgi=$!
 nginx -c "$ejecucion/nginx/nginx.conf" -g 'daemon off;' &
 nginx=$!
 
-echo "WSEntradaAlmacen en http://127.0.0.1:$PUERTO_WEB/WSEntradaAlmacen.svc (base de datos en 127.0.0.1:$PUERTO_BD); Ctrl+C lo detiene."
+# La dirección se escribe cuando el sitio contesta (fastcgi-mono-server4 tarda unos segundos en levantar el servicio)
+direccion=http://127.0.0.1:$PUERTO_WEB/WSEntradaAlmacen.svc
+until [ "$(curl -s -o /dev/null -w '%{http_code}' "$direccion")" = 200 ]; do
+    kill -0 "$fastcgi" "$nginx" 2>/dev/null || { echo "El sitio no arrancó: $ejecucion/fastcgi.log" >&2; exit 1; }
+    sleep 1
+done
+echo "WSEntradaAlmacen en $direccion (base de datos en 127.0.0.1:$PUERTO_BD); Ctrl+C lo detiene."
 wait
