@@ -11,70 +11,70 @@ namespace PS_Articulos
 	[ComVisible(true), ClassInterfaceAttribute(ClassInterfaceType.AutoDual)]
 	public class Articulo
 	{
-		internal static bool bEsTiempoAire = false;
+		internal bool bEsTiempoAire = false;
 
 
-		internal static bool bImp1Gravable = false;
+		internal bool bImp1Gravable = false;
 
 
-		internal static bool bImp1Integrado = false;
+		internal bool bImp1Integrado = false;
 
 
-		internal static bool bImp2Integrado = false;
+		internal bool bImp2Integrado = false;
 
 
-		internal static bool bGeneraPuntos = false;
+		internal bool bGeneraPuntos = false;
 
 
-		internal static bool bArtCaduca = false;
+		internal bool bArtCaduca = false;
 
 
-		internal static int iCodImpuesto1 = 0;
+		internal int iCodImpuesto1 = 0;
 
 
-		internal static int iCodImpuesto2 = 0;
+		internal int iCodImpuesto2 = 0;
 
 
-		internal static int iCodMoneda = 0;
+		internal int iCodMoneda = 0;
 
 
-		internal static decimal cMargenUtil = 0;
+		internal decimal cMargenUtil = 0;
 
 
-		internal static decimal cPorImpuesto1 = 0;
+		internal decimal cPorImpuesto1 = 0;
 
 
-		internal static decimal cPorImpuesto2 = 0;
+		internal decimal cPorImpuesto2 = 0;
 
 
-		internal static decimal cTipoCambio = 0;
+		internal decimal cTipoCambio = 0;
 
 
-		internal static string sCodigoArtic = "";
+		internal string sCodigoArtic = "";
 
 
-		internal static string sDescripcion1 = "";
+		internal string sDescripcion1 = "";
 
 
-		internal static string sDescripcion2 = "";
+		internal string sDescripcion2 = "";
 
 
-		internal static string sUnidadBaseArt = "";
+		internal string sUnidadBaseArt = "";
 
 
-		internal static string sUnidadPorCodigo = "";
+		internal string sUnidadPorCodigo = "";
 
 
-		internal static string sMensajeDevuelto = "";
+		internal string sMensajeDevuelto = "";
 
 
-		internal static System.DateTime dFechaUltCom = new System.DateTime();
+		internal System.DateTime dFechaUltCom = new System.DateTime();
 
 
-		internal static System.DateTime dFechaAlta = new System.DateTime();
+		internal System.DateTime dFechaAlta = new System.DateTime();
 
 
-		internal static System.DateTime dFechaCamPre = new System.DateTime();
+		internal System.DateTime dFechaCamPre = new System.DateTime();
 
 		public string MensajeDevuelto
 		{
@@ -249,6 +249,11 @@ namespace PS_Articulos
 			}
 		}
 
+		public Articulo()
+		{
+			Class_Initialize();
+		}
+
 		private void Class_Initialize()
 		{
 			dFechaUltCom = System.DateTime.Today;
@@ -277,6 +282,18 @@ namespace PS_Articulos
 				iCodImpuesto2 = System.Convert.ToInt32(TABLA.Rows[0]["IMP2_ART"].ToString());
 				iCodMoneda = System.Convert.ToInt32(TABLA.Rows[0]["COD_MON"].ToString());
 				cMargenUtil = System.Convert.ToDecimal(TABLA.Rows[0]["PTO_MAR"].ToString());
+				if (TABLA.Rows[0]["FEC_UCO"] != DBNull.Value)
+				{
+					dFechaUltCom = System.Convert.ToDateTime(TABLA.Rows[0]["FEC_UCO"]);
+				}
+				if (TABLA.Rows[0]["FEC_UCP"] != DBNull.Value)
+				{
+					dFechaCamPre = System.Convert.ToDateTime(TABLA.Rows[0]["FEC_UCP"]);
+				}
+				if (TABLA.Rows[0]["FEC_ING"] != DBNull.Value)
+				{
+					dFechaAlta = System.Convert.ToDateTime(TABLA.Rows[0]["FEC_ING"]);
+				}
 				if (System.Convert.ToByte(TABLA.Rows[0]["REST_PTOS"].ToString()) == 0)
 				{
 					bGeneraPuntos = true;
@@ -331,6 +348,12 @@ namespace PS_Articulos
 					bImp1Integrado = false;
 				}
 			}
+			else
+			{
+				cPorImpuesto1 = 0;
+				bImp1Gravable = false;
+				bImp1Integrado = false;
+			}
 			TABLA.Clear();
 			TABLA = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT POR_IMP,INTEGRA_IMP FROM tblImpuestos WHERE COD_IMP=" + iCodImpuesto2.ToString() + ";");
 			if (TABLA.Rows.Count != 0)
@@ -344,6 +367,11 @@ namespace PS_Articulos
 				{
 					bImp2Integrado = false;
 				}
+			}
+			else
+			{
+				cPorImpuesto2 = 0;
+				bImp2Integrado = false;
 			}
 			TABLA.Clear();
 			if (iCodMoneda == 0)

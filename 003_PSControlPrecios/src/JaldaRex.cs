@@ -21,6 +21,8 @@ namespace JaldaRex
         private static DbConnection conexionMySQL = new OdbcConnection();
         private static MySqlConnection cxnMySQL = new MySqlConnection();
         private static SqlConnection conexionMSSQL = new SqlConnection();
+        [ThreadStatic]
+        private static int iRegistrosAfectadosEjecuta;
 
         #endregion
 
@@ -155,6 +157,12 @@ namespace JaldaRex
             return stringValor(sSentencia);
         }
 
+        public static string DevuelveValorConSentencia(string cnxBaseDatos, string sSentencia, Dictionary<string, object> parametros)
+        {
+            DataTable resultado = DevuelveDataTable(cnxBaseDatos, sSentencia, parametros);
+            return resultado.Rows.Count != 0 ? resultado.Rows[resultado.Rows.Count - 1][0].ToString() : "";
+        }
+
         public static bool EjecutaSentencia(string cnxBaseDatos, string sSentencia)
         {
             int iRegistrosAfectados = 0;
@@ -169,7 +177,8 @@ namespace JaldaRex
             {
                 try
                 {
-                    ejecuta(sSentencia);
+                    bResultado = ejecuta(sSentencia);
+                    iRegistrosAfectados = bResultado ? iRegistrosAfectadosEjecuta : 0;
                 }
                 catch (Exception ex)
                 {
@@ -251,7 +260,7 @@ namespace JaldaRex
                     try
                     {
                         abreConexion();
-                        cmcmando.ExecuteNonQuery();
+                        iRegistrosAfectadosEjecuta = cmcmando.ExecuteNonQuery();
                         resultado = true;
                     }
                     catch (Exception ex)
@@ -442,6 +451,8 @@ namespace JaldaRex
                     MySqlCommand cmd = new MySqlCommand(sentencia, con);
                     cmd.CommandType = System.Data.CommandType.Text;
                     MySqlDataReader reader = cmd.ExecuteReader();
+                    reader.Close();
+                    iRegistrosAfectadosEjecuta = reader.RecordsAffected;
 
                     if (con.State == System.Data.ConnectionState.Open)
                     {

@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using MySql.Data.MySqlClient;
 using PS_Articulos;
 using Xunit;
 using Validacion = PS_Articulos.ValidacionArticulo.PSValidacionDeArticulo;
@@ -58,6 +60,43 @@ namespace Pruebas
             string desconocido = "NOEXISTE";
             Assert.False(articulo.DefinicionArticulo(cadena, ref desconocido));
             Assert.Equal("Artículo no encontrado: NOEXISTE", articulo.MensajeDevuelto);
+        }
+
+        [Fact]
+        public void DefinicionArticuloGuardaCadaArticuloEnSuInstanciaConFechasEImpuestos()
+        {
+            BaseDatos.Ejecuta("UPDATE tblCatArticulos SET FEC_UCO = '2026-03-01', FEC_UCP = '2026-02-01', FEC_ING = '2025-01-15' WHERE COD1_ART = 'ART1';");
+            var articulo = new Articulo();
+            var otro = new Articulo();
+            string codigo = "ART1";
+            string servicio = "SERV";
+
+            Assert.True(articulo.DefinicionArticulo(cadena, ref codigo));
+            Assert.True(otro.DefinicionArticulo(cadena, ref servicio));
+            Assert.Equal("Jabón de tocador", articulo.Descripcion1Articulo);
+            Assert.Equal(new[] { new DateTime(2026, 3, 1), new DateTime(2026, 2, 1), new DateTime(2025, 1, 15) },
+                new[] { articulo.FechaDeUltimaCompra, articulo.FechaDeCambioDePrecio, articulo.FechaDeAlta });
+            Assert.Equal(DateTime.Today, otro.FechaDeAlta);
+
+            // SERV tiene el impuesto 0, sin renglón en tblImpuestos: no conserva los impuestos de ART1
+            Assert.True(articulo.DefinicionArticulo(cadena, ref servicio));
+            Assert.Equal(new object[] { 0m, false, 0m }, new object[] { articulo.PorcentajeImpuesto1, articulo.Impuesto1Integrado, articulo.PorcentajeImpuesto2 });
+        }
+
+        [Fact]
+        public void ConexionesCuentaLosRegistrosAfectadosYRegistraLosErrores()
+        {
+            var conexiones = typeof(Articulo).Assembly.GetType("JaldaRex.Conexiones");
+            conexiones.GetMethod("Conexion").Invoke(null, new object[] { cadena });
+            var argumentos = new object[] { cadena, "UPDATE tblCatArticulos SET PTO_MAR = 1 WHERE COD_TIPO = 1;", 0 };
+
+            Assert.True((bool)conexiones.GetMethod("EjecutaSentencia", new[] { typeof(string), typeof(string), typeof(int).MakeByRefType() }).Invoke(null, argumentos));
+            Assert.Equal(3, (int)argumentos[2]);
+
+            var error = Assert.Throws<TargetInvocationException>(() => conexiones.GetMethod("datatableBD").Invoke(null, new object[] { "SELECT * FROM tblNoExiste;" }));
+            Assert.IsType<MySqlException>(error.InnerException);
+            Assert.Equal("", conexiones.GetMethod("stringValor").Invoke(null, new object[] { "SELECT COD1_ART FROM tblTampocoExiste;" }));
+            Assert.Contains("tblTampocoExiste", (string)conexiones.GetField("sMensajeDeError").GetValue(null));
         }
 
         [Fact]

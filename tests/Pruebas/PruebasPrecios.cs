@@ -77,6 +77,25 @@ namespace Pruebas
             Assert.Equal(90m, precio);
             Assert.Equal(104.4m, politicas.PrecioConImpuesto);
             Assert.Equal(7m, politicas.CostoArticulo);
+
+            // Con impuesto por importe: (102 - 2) * 1.16 + 2 = 118, menos 10 % = 106.2; sin impuesto (106.2 - 2) / 1.16 + 2
+            precio = 102;
+            Assert.True(politicas.PrecioDescuentoConImpuesto(cadena, "ART1", "PZA", ref precio, 2, 10, false));
+            Assert.Equal(91.8276m, System.Math.Round(precio, 4));
+        }
+
+        [Fact]
+        public void PoliticasPreciosDevuelveImpuestosYMonedaDeSuPropioArticulo()
+        {
+            BaseDatos.Ejecuta("UPDATE tblCatArticulos SET COD_MON = 2 WHERE COD1_ART = 'LIC';");
+            var otra = new PoliticasPrecios();
+
+            Assert.True(politicas.RecalcularPrecioPorParametros(cadena, "LIC", 100, 0, 0));
+            Assert.True(otra.RecalcularPrecioPorParametros(cadena, "ART1", 10, 0, 0));
+
+            Assert.Equal(new object[] { 16m, 10m, true, 2, 127.6m },
+                new object[] { politicas.PorcentajeImpuesto1, politicas.PorcentajeImpuesto2, politicas.Impuesto1Gravable, politicas.CodigoMonedaArticulo, politicas.PrecioConImpuesto });
+            Assert.Equal(11.6m, otra.PrecioConImpuesto);
         }
 
         [Fact]
@@ -108,11 +127,13 @@ namespace Pruebas
             Assert.Equal(0, Precio("", "ART1", 1, "PZA", 2, false));
             Assert.Equal(10.44m, precios.PrecioConImpuestos);
 
-            BaseDatos.Ejecuta("INSERT INTO tblCatClientes (COD_CLI, POR_DES) VALUES ('C1', 5);");
+            BaseDatos.Ejecuta("INSERT INTO tblCatClientes (COD_CLI, POR_DES) VALUES ('C1', 5), ('D''ANGELO', 5);");
             Assert.Equal(0, Precio("C1", "ART1", 1, "PZA", 1, false));
             Assert.Equal(9.5m, precios.PrecioSinImpuestos);
             Assert.Equal(11.02m, precios.PrecioConImpuestos);
             Assert.Equal(5m, precios.DescuentoDelCliente);
+            Assert.Equal(0, Precio("D'ANGELO", "ART1", 1, "PZA", 1, false));
+            Assert.Equal(11.02m, precios.PrecioConImpuestos);
         }
 
         [Fact]
@@ -182,6 +203,17 @@ namespace Pruebas
 
             BaseDatos.Ejecuta("UPDATE tblOfertas SET FEC_FIN = CURDATE() - INTERVAL 1 DAY;");
             Assert.False(precios.DevuelvePrecioDeOferta(cadena, "ART1", "", "PUBLIC"));
+        }
+
+        [Fact]
+        public void DevuelvePrecioDeOfertaConElPrecioConImpuestoYUnidadSinPrecio()
+        {
+            OfertaDel10PorCiento("PI * 0.9 / 1.16");
+
+            Assert.True(precios.DevuelvePrecioDeOferta(cadena, "ART1", "", "PUBLIC"));
+            Assert.Equal(10.44m, precios.PrecioConImpuestos);
+            // La caja no tiene renglón de precios: sin equivalencia no hay oferta para ella
+            Assert.False(precios.DevuelvePrecioDeOferta(cadena, "ART1", "", "PUBLIC", "CAJ"));
         }
 
         [Fact]

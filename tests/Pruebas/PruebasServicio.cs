@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,22 +44,31 @@ namespace Pruebas
             Assert.Equal(0, (int)JObject.Parse(servicio.TestConexion())["Estatus"]);
         }
 
-        [Fact]
-        public void TestConexionSinBaseDeDatosDaEstatus1()
+        // Corre la acción con la cadena de conexión del servicio apuntando a un puerto sin base de datos
+        private static void SinBaseDeDatos(Action accion)
         {
             var cxnBD = typeof(WSEntradaAlmacen).Assembly.GetType("JaldaRex.Conexiones").GetField("cxnBD", BindingFlags.NonPublic | BindingFlags.Static);
             var cadena = (string)cxnBD.GetValue(null);
             cxnBD.SetValue(null, "Data Source=127.0.0.1;Port=1;Database=puntodeventa;User Id=root;Password=;");
             try
             {
-                var respuesta = JObject.Parse(servicio.TestConexion());
-                Assert.Equal(1, (int)respuesta["Estatus"]);
-                Assert.Equal("No se pudo obtener la información.", (string)respuesta["Mensaje"]);
+                accion();
             }
             finally
             {
                 cxnBD.SetValue(null, cadena);
             }
+        }
+
+        [Fact]
+        public void TestConexionSinBaseDeDatosDaEstatus1()
+        {
+            SinBaseDeDatos(() =>
+            {
+                var respuesta = JObject.Parse(servicio.TestConexion());
+                Assert.Equal(1, (int)respuesta["Estatus"]);
+                Assert.Equal("No se pudo obtener la información.", (string)respuesta["Mensaje"]);
+            });
         }
 
         [Fact]
@@ -183,6 +194,57 @@ namespace Pruebas
             Assert.Equal("15.0000|17.4000", BaseDatos.Valor("SELECT CONCAT_WS('|', PRE_ART, PRE_IVA) FROM tblPrecios WHERE COD1_ART = 'ART1' AND COD_LISTA = 1;"));
             // Sin precio capturado toma el de la lista 1: 23.2 con IVA
             Assert.Equal("20.0000|23.2000", BaseDatos.Valor("SELECT CONCAT_WS('|', PRE_ART, PRE_IVA) FROM tblPrecios WHERE COD1_ART = 'ART2' AND COD_LISTA = 1;"));
+        }
+
+        [Fact]
+        public void EntradaAlmacenSinBaseDeDatosTerminaConError()
+        {
+            SinBaseDeDatos(() =>
+            {
+                var respuesta = JObject.Parse(servicio.EntradaAlmacen("{\"cod_alm\":\"A1\",\"cod_usu\":\"ALM\",\"Articulo\":[{\"cod_art\":\"ART1\",\"cantidad\":\"1\",\"unidad\":\"PZA\",\"costo\":8,\"pre_uni\":\"13\"}]}"));
+                Assert.Equal(1, (int)respuesta["Estatus"]);
+                Assert.Equal("No se pudo guardar.", (string)respuesta["Mensaje"]);
+            });
+        }
+
+        [Fact]
+        public void EntradaAlmacenSeGuardaAunqueOtroEscribaElArchivoDeDepuracion()
+        {
+            ArticuloConIva();
+
+            using (new FileStream(@"C:\temp\MensajeBD.txt", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                var respuesta = JObject.Parse(servicio.EntradaAlmacen("{\"cod_alm\":\"A1\",\"cod_usu\":\"ALM\",\"Articulo\":[{\"cod_art\":\"ART1\",\"cantidad\":\"1\",\"unidad\":\"PZA\",\"costo\":8,\"pre_uni\":\"13\"}]}"));
+                Assert.Equal("PS1EALM000001", (string)respuesta["Mensaje"]);
+            }
+            Assert.Equal("000002", BaseDatos.Valor("SELECT FOL_CON FROM tblConceptos WHERE COD_CON = 'EALM';"));
+            Assert.Equal("1", BaseDatos.Valor("SELECT NUM_REN FROM tblGralAlmacen WHERE REF_MOV = 'PS1EALM000001';"));
+        }
+
+        [Fact]
+        public void EntradaAlmacenInformaElRenglonQueNoSeGuardo()
+        {
+            ArticuloConIva();
+            BaseDatos.Ejecuta("INSERT INTO tblCatArticulos (COD1_ART, DES1_ART, COD_IMP) VALUES ('ART2', 'Cepillo', 1);" +
+                "INSERT INTO tblUndCosPreArt (COD_UND, COD1_ART, EQV_UND) VALUES ('PZA', 'ART2', 1);");
+            // En el modo estricto de MySQL / MariaDB el renglón con la cantidad vacía no se guarda
+            BaseDatos.Ejecuta("SET GLOBAL sql_mode = 'STRICT_TRANS_TABLES';");
+            MySqlConnection.ClearAllPools();
+            try
+            {
+                var respuesta = JObject.Parse(servicio.EntradaAlmacen("{\"cod_alm\":\"A1\",\"cod_usu\":\"ALM\",\"Articulo\":[" +
+                    "{\"cod_art\":\"ART1\",\"cantidad\":\"10\",\"unidad\":\"PZA\",\"costo\":8,\"pre_uni\":\"17.4\"}," +
+                    "{\"cod_art\":\"ART2\",\"cantidad\":\"\",\"unidad\":\"PZA\",\"costo\":3,\"pre_uni\":\"23.2\"}]}"));
+
+                Assert.Equal(1, (int)respuesta["Estatus"]);
+                Assert.Equal("No se pudo guardar el artículo ART2 en la entrada PS1EALM000001.", (string)respuesta["Mensaje"]);
+            }
+            finally
+            {
+                BaseDatos.Ejecuta("SET GLOBAL sql_mode = 'NO_ENGINE_SUBSTITUTION';");
+                MySqlConnection.ClearAllPools();
+            }
+            Assert.Equal(new[] { "ART1" }, BaseDatos.Valores("SELECT COD1_ART FROM tblRenAlmacen WHERE REF_MOV = 'PS1EALM000001';"));
         }
 
         [Fact]

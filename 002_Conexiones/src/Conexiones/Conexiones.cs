@@ -21,6 +21,8 @@ namespace JaldaRex
         static DbConnection conexionMySQL = new OdbcConnection();
         static MySqlConnection cxnMySQL = new MySqlConnection();
         static SqlConnection conexionMSSQL = new SqlConnection();
+        [ThreadStatic]
+        static int iRegistrosAfectadosEjecuta;
 
         public static void Conexion(string sCadenaDeConexion)
         {
@@ -107,6 +109,7 @@ namespace JaldaRex
                 try
                 {
                     bRegreso = ejecuta(sSentencia);
+                    iRegistrosAfectados = bRegreso ? iRegistrosAfectadosEjecuta : 0;
                 }
                 catch (Exception error)
                 {
@@ -178,13 +181,13 @@ namespace JaldaRex
                 else
                 {
                     DbCommand cmd = null;
-                    cmd = conexionMSSQL.CreateCommand();
+                    cmd = sTipo == "MySQL" ? conexionMySQL.CreateCommand() : conexionMSSQL.CreateCommand();
                     cmd.CommandText = cadena;
 
                     try
                     {
                         abreConexion();
-                        cmd.ExecuteNonQuery();
+                        iRegistrosAfectadosEjecuta = cmd.ExecuteNonQuery();
 
                         ejecuta = true;
                     }
@@ -213,12 +216,12 @@ namespace JaldaRex
             }
             else
             {
-                DbProviderFactory factory3 = DbProviderFactories.GetFactory("System.Data.SqlClient");
+                DbProviderFactory factory3 = DbProviderFactories.GetFactory(sTipo == "MySQL" ? "System.Data.Odbc" : "System.Data.SqlClient");
                 DbCommand comando2 = null;       
 
                 comando2 = factory3.CreateCommand();
                 comando2.CommandText = sentencia;
-                comando2.Connection = conexionMSSQL;
+                comando2.Connection = sTipo == "MySQL" ? conexionMySQL : conexionMSSQL;
 
                 DbDataAdapter ada = factory3.CreateDataAdapter();
                 ada.SelectCommand = comando2;
@@ -241,7 +244,7 @@ namespace JaldaRex
             }
             else
             {
-                DbCommand cmd = conexionMSSQL.CreateCommand();
+                DbCommand cmd = sTipo == "MySQL" ? conexionMySQL.CreateCommand() : conexionMSSQL.CreateCommand();
                 cmd.CommandText = sentencia;
 
                 try
@@ -308,8 +311,10 @@ namespace JaldaRex
                     conn.Dispose();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                sMensajeDeError = ex.Message + " --- " + sentencia;
+                throw;
             }
 
             return dt;
@@ -356,8 +361,9 @@ namespace JaldaRex
                     conn.Dispose();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                sMensajeDeError = ex.Message + " --- " + sentencia;
             }
 
             return valor;
@@ -387,6 +393,8 @@ namespace JaldaRex
                     cmd.CommandType = CommandType.Text;
 
                     MySqlDataReader dr = cmd.ExecuteReader();
+                    dr.Close();
+                    iRegistrosAfectadosEjecuta = dr.RecordsAffected;
 
                     if (conn.State == ConnectionState.Open)
                     {

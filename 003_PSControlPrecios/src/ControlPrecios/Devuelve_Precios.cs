@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Runtime.InteropServices;
 using PS_Formatos;
@@ -322,10 +323,10 @@ namespace PS_ControlPrecios
 				}
 			}
 
-            string sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART='" +
-            sCodigoPrincipal + "') AND COD_UND='" + sLaUnidad + "')";
+            string sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART=@articulo) AND COD_UND=@unidad)";
             DataTable tblUndCosPre = new DataTable();
-            tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre);
+            tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre,
+                new Dictionary<string, object> { { "@articulo", sCodigoPrincipal }, { "@unidad", sLaUnidad } });
             if (tblUndCosPre.Rows.Count != 0)
             {
                 cPrecioArticuloModificadoSinImpuesto = Convert.ToDecimal(tblUndCosPre.Rows[0]["PRE_UND"].ToString()) *
@@ -598,16 +599,15 @@ namespace PS_ControlPrecios
             string sSqlUndCosPre = "";
             if (UnidadDeSalida.Length == 0)
             {
-                sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART='" +
-                sCodigo1Articulo + "') AND EQV_UND=1);";
+                sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART=@articulo) AND EQV_UND=1);";
             }
             else
             {
-                sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART='" +
-                sCodigo1Articulo + "') AND COD_UND='" + UnidadDeSalida + "');";
+                sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART=@articulo) AND COD_UND=@unidad);";
             }
             DataTable tblUndCosPre = new DataTable();
-            tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre);
+            tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre,
+                new Dictionary<string, object> { { "@articulo", sCodigo1Articulo }, { "@unidad", UnidadDeSalida } });
             if (tblUndCosPre.Rows.Count != 0)
             {
                 cPrecioBDD = Convert.ToDecimal(tblUndCosPre.Rows[0]["PRE_UND"].ToString()) *
@@ -616,7 +616,7 @@ namespace PS_ControlPrecios
                 cTipoDeCambioArticulo;
                 cImpuestoPorImporte = Convert.ToDecimal(tblUndCosPre.Rows[0]["IMPTO_IMP"].ToString()) * cTipoDeCambioArticulo;
                 cCostoPromedio = Convert.ToDecimal(tblUndCosPre.Rows[0]["COS_PRO"].ToString()) * cTipoDeCambioArticulo;
-                if (tblUndCosPre.Rows[0]["COS_REP"] != null)
+                if (tblUndCosPre.Rows[0]["COS_REP"] != DBNull.Value)
                 {
                     sCostoReposicion = Convert.ToString(Convert.ToDecimal(tblUndCosPre.Rows[0]["COS_REP"].ToString()) * cTipoDeCambioArticulo);
                 }
@@ -625,7 +625,7 @@ namespace PS_ControlPrecios
                     sCostoReposicion = "0";
                 }
 
-                if (tblUndCosPre.Rows[0]["COS_UCO"] != null)
+                if (tblUndCosPre.Rows[0]["COS_UCO"] != DBNull.Value)
                 {
                     sCostoUltCompraEvaluador = Convert.ToString(Convert.ToDecimal(tblUndCosPre.Rows[0]["COS_UCO"].ToString()) * cTipoDeCambioArticulo);
                 }
@@ -668,7 +668,7 @@ namespace PS_ControlPrecios
             sPorcentajeImp2 = Convert.ToString(cPorcentajeImpuesto2);
             sMargenArt = Convert.ToString(cMargenDeUtilidad);
             sCodigoMoneda = Convert.ToString(iCodigoMonedaArticulo);
-            sPrecioSinImpEvaluador = "";
+            sPrecioSinImpEvaluador = cPrecioConImpuesto.ToString();
             sPrecioConImpEvaluador = "";
 
 			//definir símbolos para el cálculo del evaluador estándar
@@ -973,8 +973,8 @@ namespace PS_ControlPrecios
 
                 // el precio del artículo se obtiene a partir del campo Precio e Impuesto este precio es el unico que se almacena en la BDD
 				            
-                tblFormulaPrecios = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP,PCIO_PUNTOS FROM tblUndCosPreArt WHERE ((COD1_ART='" + 
-					sCodigoPrincipal + "') AND COD_UND='" + UnidadSalida + "');");
+                tblFormulaPrecios = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP,PCIO_PUNTOS FROM tblUndCosPreArt WHERE ((COD1_ART=@articulo) AND COD_UND=@unidad);",
+					new Dictionary<string, object> { { "@articulo", sCodigoPrincipal }, { "@unidad", UnidadSalida } });
                 if (tblFormulaPrecios.Rows.Count == 0)
                 {
                     // "Unidad Base no Existe"
@@ -1057,8 +1057,8 @@ namespace PS_ControlPrecios
                         cPrecioVolumenConImpuesto = 0;
                         if (CantidadDeArticulo > 1)
                         {                        
-                            tblPreVol = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_ART,PRE_IVA,CAN_VOL FROM tblPrecVolum WHERE COD1_ART='" + 
-                                sCodigoPrincipal + "' AND COD_UND='" + UnidadSalida + "' ORDER BY CAN_VOL;");
+                            tblPreVol = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_ART,PRE_IVA,CAN_VOL FROM tblPrecVolum WHERE COD1_ART=@articulo AND COD_UND=@unidad ORDER BY CAN_VOL;",
+                                new Dictionary<string, object> { { "@articulo", sCodigoPrincipal }, { "@unidad", UnidadSalida } });
                             if ((tblPreVol.Rows.Count != 0) && (CantidadDeArticulo >= Convert.ToDecimal(tblPreVol.Rows[0]["CAN_VOL"].ToString())))
                             {
                                 cPrecioVolumen = Convert.ToDecimal(tblPreVol.Rows[0]["PRE_ART"].ToString()) *
@@ -1286,16 +1286,16 @@ namespace PS_ControlPrecios
             sCodigoMoneda = Convert.ToString(iCodigoMonedaArticulo);
 
             Conexiones.Conexion(CadenaDeConexion);
+            Dictionary<string, object> parametrosLista = new Dictionary<string, object> { { "@articulo", CodigoDeArticulo }, { "@unidad", UnidadDelArticulo }, { "@lista", ListaDePrecios } };
             sClaveEncontrada = Conexiones.DevuelveValorConSentencia(CadenaDeConexion, "SELECT FOR_PRECIO FROM tblPrecios " +
-                "WHERE (COD1_ART='" + CodigoDeArticulo + "') AND (COD_UND='" + UnidadDelArticulo + "') AND (COD_PRECIO='" +
-                ListaDePrecios + "');");
+                "WHERE (COD1_ART=@articulo) AND (COD_UND=@unidad) AND (COD_PRECIO=@lista);", parametrosLista);
 
             DataTable tblRegresaDatos = new DataTable();
             
             tblRegresaDatos = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_IMP,IMP2_ART,IMPTO_IMP,COS_UCO,EQV_UND," + 
                 "tblCatArticulos.COD1_ART,DES1_ART,COD_UND,PTO_MAR,COD_MON,FEC_UCO,FEC_UCP,FEC_ING,PRE_UND,PRE_IVA,COS_PRO,COS_REP FROM " +
                 "tblCatArticulos INNER JOIN tblUndCosPreArt ON tblCatArticulos.COD1_ART=tblUndCosPreArt.COD1_ART WHERE "+
-                "tblCatArticulos.COD1_ART='" + CodigoDeArticulo + "' AND COD_UND='" + UnidadDelArticulo + "';");
+                "tblCatArticulos.COD1_ART=@articulo AND COD_UND=@unidad;", parametrosLista);
             if (tblRegresaDatos.Rows.Count != 0)
             {
                 cImpuestoPorImporte = new decimal();
@@ -1455,7 +1455,8 @@ namespace PS_ControlPrecios
             sSaldoClienteParaEvaluador = "0";
             DataTable tblDatosCliente = new DataTable();
             tblDatosCliente = Conexiones.DevuelveDataTable(conexionDB, 
-                "SELECT POR_DES,SAL_CLI,FEC_ING,FEC_UVEN,FEC_UPAG FROM tblCatClientes WHERE COD_CLI='" + sCodigoDelCliente + "';");
+                "SELECT POR_DES,SAL_CLI,FEC_ING,FEC_UVEN,FEC_UPAG FROM tblCatClientes WHERE COD_CLI=@cliente;",
+                new Dictionary<string, object> { { "@cliente", sCodigoDelCliente } });
 
              if (tblDatosCliente.Rows.Count != 0)
              {
@@ -1536,8 +1537,8 @@ namespace PS_ControlPrecios
             int iCodigoListaPrecios, ref decimal cPrecioListaSinImpuesto, ref decimal cPrecioListaConImpuesto, decimal cTipoDeCambio)
         {
             DataTable tblLista = new DataTable();
-			tblLista = Conexiones.DevuelveDataTable(conexionDB, "SELECT PRE_ART,PRE_IVA FROM tblPrecios WHERE COD1_ART='" + 
-				sCodigoArticuloLista + "' AND COD_UND='" + sUnidadLista + "' AND COD_LISTA=" + iCodigoListaPrecios + ";" );
+			tblLista = Conexiones.DevuelveDataTable(conexionDB, "SELECT PRE_ART,PRE_IVA FROM tblPrecios WHERE COD1_ART=@articulo AND COD_UND=@unidad AND COD_LISTA=" + iCodigoListaPrecios + ";",
+				new Dictionary<string, object> { { "@articulo", sCodigoArticuloLista }, { "@unidad", sUnidadLista } });
 			if(tblLista.Rows.Count!=0)
             {
 				if(cPrecioListaSinImpuesto >=  Convert.ToDecimal(tblLista.Rows[0]["PRE_ART"].ToString()) * cTipoDeCambio)
@@ -1619,10 +1620,11 @@ namespace PS_ControlPrecios
                 sCodigoDelCliente = "PUBLIC";
 
             bValidacionDelCliente = true;
+            Dictionary<string, object> parametrosOferta = new Dictionary<string, object> { { "@articulo", sCodigoDeArticulo }, { "@oferta", sCodigoDeOferta } };
             
             if (sCodigoDeOferta.Length > 0)
             {
-                sCodigoDeOferta = " AND (tblOfertas.CVE_OFR='" + sCodigoDeOferta + "')";
+                sCodigoDeOferta = " AND (tblOfertas.CVE_OFR=@oferta)";
             }
                 
             else
@@ -1633,8 +1635,8 @@ namespace PS_ControlPrecios
             sFechaParaEvaluador = PS_Formatos.Formatos.GenerarFecha(dNow, ManejadorBD);
             sHoraParaEvaluador = PS_Formatos.Formatos.GenerarHora(DateTime.Now, ManejadorBD);
             sCadenaFechaYHora = sFechaParaEvaluador.Substring(0, sFechaParaEvaluador.Length - 1) + " " + sHoraParaEvaluador.Substring(1); 
-            sCriteriosDeFechayHora = "SELECT DISTINCT tblOfertas.CVE_OFR,ACT_DOM,ACT_LUN,ACT_MAR,ACT_MIE,ACT_JUE,ACT_VIE,ACT_SAB,FOR_OFR,FEC_INI,FEC_FIN,HORA_INI,HORA_FIN,ART_INI,ART_FIN  FROM tblListaDeOfertas INNER JOIN tblOfertas ON tblListaDeOfertas.COD1_ART='" +
-                sCodigoDeArticulo + "' AND tblListaDeOfertas.CVE_OFR=tblOfertas.CVE_OFR AND tblOfertas.OFR_ACT<>0 AND (tblOfertas.PROM_CANT1=0 AND tblOfertas.PROM_CANT2=0)" +
+            sCriteriosDeFechayHora = "SELECT DISTINCT tblOfertas.CVE_OFR,ACT_DOM,ACT_LUN,ACT_MAR,ACT_MIE,ACT_JUE,ACT_VIE,ACT_SAB,FOR_OFR,FEC_INI,FEC_FIN,HORA_INI,HORA_FIN,ART_INI,ART_FIN  FROM tblListaDeOfertas INNER JOIN tblOfertas ON tblListaDeOfertas.COD1_ART=@articulo" +
+                " AND tblListaDeOfertas.CVE_OFR=tblOfertas.CVE_OFR AND tblOfertas.OFR_ACT<>0 AND (tblOfertas.PROM_CANT1=0 AND tblOfertas.PROM_CANT2=0)" +
                 sCodigoDeOferta;
             if (ManejadorBD == 4)
             {
@@ -1663,7 +1665,7 @@ namespace PS_ControlPrecios
                     sFechaParaEvaluador + " AS VARCHAR) + CAST(' ' AS VARCHAR) + CONVERT(VARCHAR,HORA_FIN,108) ))))))";
             }
 
-            tblOferta = Conexiones.DevuelveDataTable(conexionDB, sCriteriosDeFechayHora);
+            tblOferta = Conexiones.DevuelveDataTable(conexionDB, sCriteriosDeFechayHora, parametrosOferta);
             if(tblOferta.Rows.Count!=0)
             {
 				for(int i=0;i<tblOferta.Rows.Count;i++)
@@ -1683,9 +1685,9 @@ namespace PS_ControlPrecios
 					// si el límite de separaduras es mayor a cero y agrega más cantidad de productos que no pueden ofertarse
 					// entonces se invalida la oferta y  se aplica el precio normal
 					int iEquivalenciaClave;
-					iEquivalenciaClave = Convert.ToInt32(Math.Truncate(Convert.ToDecimal(sEquivalenciaDeUnidad)));
-                    tblFormulaOferta = Conexiones.DevuelveDataTable(conexionDB, "SELECT CANT_LIM FROM tblOfertasUni WHERE (CVE_OFR='" + sCadenaOfertaAEvaluar +
-                        "') AND (COD_UND='" + iEquivalenciaClave + "' OR COD_UND='" + sUnidadDelArticulo + "');");
+					iEquivalenciaClave = Convert.ToInt32(Math.Truncate(Convert.ToDecimal("0" + sEquivalenciaDeUnidad)));
+                    tblFormulaOferta = Conexiones.DevuelveDataTable(conexionDB, "SELECT CANT_LIM FROM tblOfertasUni WHERE (CVE_OFR=@oferta) AND (COD_UND=@equivalencia OR COD_UND=@unidad);",
+                        new Dictionary<string, object> { { "@oferta", sCadenaOfertaAEvaluar }, { "@equivalencia", iEquivalenciaClave.ToString() }, { "@unidad", sUnidadDelArticulo } });
 					if(tblFormulaOferta.Rows.Count!=0)
 					{
 						int iCantidadDeArticulosEnOferta;
@@ -1785,16 +1787,16 @@ namespace PS_ControlPrecios
             bool bRegresaResultado = false;
             string sEncontradoClienteParaOferta;
             string sTotalAgruposEnOferta = Conexiones.DevuelveValorConSentencia(
-                conexionDB, "SELECT COUNT(COD_AGR) AS TOTAGR FROM tblOfertasAgr WHERE CVE_OFR='" 
-                + sOferta + "' AND CAT_AGR=1;");            
+                conexionDB, "SELECT COUNT(COD_AGR) AS TOTAGR FROM tblOfertasAgr WHERE CVE_OFR=@oferta AND CAT_AGR=1;",
+                new Dictionary<string, object> { { "@oferta", sOferta } });
             if (sTotalAgruposEnOferta != null)
             {
                 if (sTotalAgruposEnOferta != "0" && sTotalAgruposEnOferta != "")
                 {
                     // existe información dentro de la tabla tblOfertasAgr?
                     // ingresa los grupos de clientes
-                    sEncontradoClienteParaOferta = Conexiones.DevuelveValorConSentencia(conexionDB, "SELECT COUNT(COD_CLI) AS TOTCLI FROM tblOfertasAgr INNER JOIN tblGpoClientes ON tblOfertasAgr.COD_AGR=tblGpoClientes.COD_AGR AND CVE_OFR='" 
-                        + sOferta + "' AND tblOfertasAgr.CAT_AGR=1 AND tblGpoClientes.COD_CLI='" + sCliente + "';"); 
+                    sEncontradoClienteParaOferta = Conexiones.DevuelveValorConSentencia(conexionDB, "SELECT COUNT(COD_CLI) AS TOTCLI FROM tblOfertasAgr INNER JOIN tblGpoClientes ON tblOfertasAgr.COD_AGR=tblGpoClientes.COD_AGR AND CVE_OFR=@oferta" +
+                        " AND tblOfertasAgr.CAT_AGR=1 AND tblGpoClientes.COD_CLI=@cliente;", new Dictionary<string, object> { { "@oferta", sOferta }, { "@cliente", sCliente } });
                     if (sEncontradoClienteParaOferta != null)
                     {
                         if (sEncontradoClienteParaOferta != "0" && sEncontradoClienteParaOferta != "")//pertenece a la oferta

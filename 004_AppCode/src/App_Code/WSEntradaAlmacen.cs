@@ -546,8 +546,10 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
 
         String sFolioConceptoGenerar = "";
         int iRegFolio = 0;
+        int iFoliosAvanzados = 0;
         sFolioGeneral = "";
-        while (iRegFolio == 0)
+        // Cada 20 intentos fallidos avanza el folio; tras avanzarlo dos veces sin guardar, deja de intentar
+        while (iRegFolio == 0 && iFoliosAvanzados < 2)
         {
             if (falta <= 20)
             {
@@ -558,6 +560,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                 sFolioConceptoGenerar = objFoliacion.DevuelveFolioConcepto(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM", 1);
                 sFolioGeneral = objFoliacion.DevuelveFolioGeneral(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM");
                 falta = 0;
+                iFoliosAvanzados++;
             }
             Inserta = clsBD.ejecuta("INSERT INTO tblGralAlmacen(" +
                 "REF_MOV, FOL_GRL, COD_ALM, CON_CEP, COD_CON, CON_GRL, FEC_MOV, FEC_REG, HORA_MOV, COD_MON, TIP_CAM, NUM_REN, SUM_CAN, COS_TOT, COD_STS," +
@@ -567,7 +570,14 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                 ", " + nTotCos + ", " + 1 + ", '" + ref_mov + "', '" + ref_adi + "', '" + ref_tra + "', '" + TextoSql(clsEntr.cod_usu)  + "', '" +
                 "" + "', '" + "" + "', 0, 0" + ")");
 
-            System.IO.File.WriteAllText(@"C:\temp\MensajeBD.txt", Inserta.ToString() + Environment.NewLine + clsBD.mensaje);
+            try
+            {
+                System.IO.File.WriteAllText(@"C:\temp\MensajeBD.txt", Inserta.ToString() + Environment.NewLine + clsBD.mensaje);
+            }
+            catch (Exception ex)
+            {
+                // El archivo de depuración no debe detener la entrada
+            }
             if (Inserta == true)
             {
                 // SI SE HIZO EL INSERT EN LA TABLA
@@ -597,7 +607,12 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                     "'" + fec_cad + "',  '" + TextoSql(clsEntr.cod_usu) + "', " + EnteroUND + ", " + nummov + ", '" + sFolioGeneral + "', '')");
 
                 Inserta = clsBD.ejecuta("INSERT INTO tblCostos (     REF_MOV,           FEC_MOV,             COD1_ART,                       CAN_ART,                 COS_UNI,          SAL_ART,         EXI_ART,       TIP_MOV,  TIP_CAM, COD_MON,    COD_ALM,               COD_UND,                EQV_UND,    NUM_LOT,  FEC_CAD,      NUM_PEDIM, FEC_PEDIM) " +
-                "VALUES ('" + sFolioConceptoGenerar + "', '" + Entrda_Fecha + "', '" + TextoSql(itemRenglon.cod_art) + "', '" + TextoSql(itemRenglon.cantidad) + "', '" + TextoSql(Convert.ToString(itemRenglon.costo)) + "',   0, '" + TextoSql(itemRenglon.cantidad) + "', 'EALM',     1,        1, '" + TextoSql(clsEntr.cod_alm) + "',  '" + TextoSql(itemRenglon.unidad) + "', " + equi + ", '',  '" + fec_cad + "',  '',  '" + fec_cad + "');");
+                "VALUES ('" + sFolioConceptoGenerar + "', '" + Entrda_Fecha + "', '" + TextoSql(itemRenglon.cod_art) + "', '" + TextoSql(itemRenglon.cantidad) + "', '" + TextoSql(Convert.ToString(itemRenglon.costo)) + "',   0, '" + TextoSql(itemRenglon.cantidad) + "', 'EALM',     1,        1, '" + TextoSql(clsEntr.cod_alm) + "',  '" + TextoSql(itemRenglon.unidad) + "', " + equi + ", '',  '" + fec_cad + "',  '',  '" + fec_cad + "');") && Inserta;
+                if (Inserta == false)
+                {
+                    iCodError = 1;
+                    sMenError = "No se pudo guardar el artículo " + itemRenglon.cod_art + " en la entrada " + sFolioConceptoGenerar + ".";
+                }
                 DataTable dtblUltimoCosto = clsBD.datatableBD("SELECT * FROM tblCostos WHERE COD1_ART='" + TextoSql(itemRenglon.cod_art) + "' AND TIP_MOV = 'EALM' AND EXI_ART > 0;");
                 decimal exis = 0;
                 decimal total = 0;
@@ -607,7 +622,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                     exis = exis + Convert.ToDecimal(drc["EXI_ART"].ToString());
                     total = total + Convert.ToDecimal(drc["EXI_ART"].ToString()) / Convert.ToDecimal(drc["EQV_UND"].ToString()) * Convert.ToDecimal(drc["COS_UNI"].ToString());
                 }
-                costoug = total / exis;
+                costoug = exis != 0 ? total / exis : itemRenglon.costo;
                 String mqry = "SELECT COUNT(*) FROM tblpromedios WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND FEC_PROM='" + Entrda_Fecha + "'";
                 if (clsBD.stringValor(mqry) == "0")
                 {
@@ -687,9 +702,15 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             }
             clsBD.ejecuta("UPDATE tblGralAlmacen SET SUM_CAN=" + nTotCan + ", COS_TOT=" + nTotCos + ", NUM_REN=" + numren + " WHERE REF_MOV = '" + sFolioConceptoGenerar + "'");
         }
+        else
+        {
+            iCodError = 1;
+        }
 
-        iCodError = 0;
-        sMenError = sFolioConceptoGenerar;
+        if (iCodError == 0)
+        {
+            sMenError = sFolioConceptoGenerar;
+        }
         // Llena el objeto JSON de respuesta
         clsClases.clsLista objListacslVerifica = new clsClases.clsLista();
         objListacslVerifica.Estatus = iCodError;

@@ -12,7 +12,7 @@ namespace PS_ControlPrecios
     public class PoliticasPrecios
     {
         #region "Manejo de propiedades"
-        internal static Boolean bImpuestoGravable = false;
+        internal Boolean bImpuestoGravable = false;
         /// <summary>
         /// ¿El impuesto IV1 es gravado por el IV2? Se usa para crear los documentos.
         /// </summary>
@@ -24,7 +24,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static int iCodigoMonedaArticulo = 1;
+        internal int iCodigoMonedaArticulo = 1;
         /// <summary>
         /// El código de moneda del artículo
         /// </summary>
@@ -36,7 +36,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static decimal cPrecioConImpuesto = 0;
+        internal decimal cPrecioConImpuesto = 0;
         /// <summary>
         /// El importe de impuesto
         /// </summary>
@@ -48,7 +48,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static decimal cPorcentajeImpuesto1 = 0;
+        internal decimal cPorcentajeImpuesto1 = 0;
         /// <summary>
         /// Devuelve el % del Impuesto 1
         /// </summary>
@@ -60,7 +60,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static decimal cPorcentajeImpuesto2 = 0;
+        internal decimal cPorcentajeImpuesto2 = 0;
         /// <summary>
         /// Devuelve el % del Impuesto 2
         /// </summary>
@@ -72,7 +72,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static decimal cPrecioSinImpuesto = 0;
+        internal decimal cPrecioSinImpuesto = 0;
         /// <summary>
         /// El precio unitario con impuestos
         /// </summary>
@@ -84,7 +84,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static decimal cImpuestoPorImporte = 0;
+        internal decimal cImpuestoPorImporte = 0;
         /// <summary>
         /// El precio unitario sin impuestos
         /// </summary>
@@ -96,7 +96,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static decimal cCostoArticulo = 0;
+        internal decimal cCostoArticulo = 0;
         /// <summary>
         /// El costo de un artículo de acuerdo con su definición. Se recomienda llamar después de RecalcularPrecioPorParametros
         /// </summary>
@@ -108,7 +108,7 @@ namespace PS_ControlPrecios
             }
         }
 
-        internal static string sMensajeDevuelto = "";
+        internal string sMensajeDevuelto = "";
         /// <summary>
         /// El mensaje de error / información devuelto por algún método
         /// </summary>
@@ -151,6 +151,7 @@ namespace PS_ControlPrecios
             bElImpuestoEsGravable = artBuscar.Impuesto1Gravable;
             iCodigoDelImpuesto1 = artBuscar.CodigoImpuesto1;
             iCodigoDelImpuesto2 = artBuscar.CodigoImpuesto2;
+            iCodigoMonedaArticulo = artBuscar.CodigoDeMoneda;
 
             return RecalcularPrecioPorParametros(CadenaDeConexion, PrecioActualSinImpuesto, PrecioActualConImpuesto, ImpuestoActualEnImporte, iCodigoDelImpuesto1, iCodigoDelImpuesto2);
         }
@@ -230,6 +231,9 @@ namespace PS_ControlPrecios
             dtbParametros.Clear();
             dtbParametros.Dispose();
 
+            this.cPorcentajeImpuesto1 = cPorcentajeImpuesto1;
+            this.cPorcentajeImpuesto2 = cPorcentajeImpuesto2;
+            bImpuestoGravable = bElImpuestoEsGravable;
             RecalcularPorParametros(cBaseParaCalcularPrecio, bTruncarPrecio, bElImpuestoEsGravable, cDecimalesParaPrecioBase, cPorcentajeImpuesto1, cPorcentajeImpuesto2, PrecioActualSinImpuesto, PrecioActualConImpuesto, ImpuestoActualEnImporte);
             return true;
         }
@@ -404,6 +408,7 @@ namespace PS_ControlPrecios
                         cPrecioSinImpuesto = cPrecioSinImpuesto / (1 + ((cPorcentajeImpuesto1 + cPorcentajeImpuesto2) / 100));
                 }
                 cPrecioSinImpuesto = cPrecioSinImpuesto + ImpuestoEnImporte;
+                PrecioActualSinImpuesto = cPrecioSinImpuesto;
             }
             else
             {

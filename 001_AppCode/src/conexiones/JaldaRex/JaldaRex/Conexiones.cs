@@ -84,6 +84,10 @@ namespace JaldaRex
                     conexionMySQL.Open();
                     while (conexionMySQL.State != ConnectionState.Open) { Thread.Sleep(500); };
                     break;
+                case "MySQLNew":
+                    // cada sentencia abre su propia conexión: aquí solo se comprueba que se puede abrir
+                    using (MySqlConnection cnn = new MySqlConnection(cxnMySQL.ConnectionString)) { cnn.Open(); }
+                    break;
                 case "MSSQL":
                     conexionMSSQL.Open();
                     while (conexionMSSQL.State != ConnectionState.Open) { Thread.Sleep(500); };
