@@ -68,6 +68,10 @@ namespace Pruebas
                 var respuesta = JObject.Parse(servicio.TestConexion());
                 Assert.Equal(1, (int)respuesta["Estatus"]);
                 Assert.Equal("No se pudo obtener la información.", (string)respuesta["Mensaje"]);
+
+                var conexiones = typeof(WSEntradaAlmacen).Assembly.GetType("JaldaRex.Conexiones");
+                var conexion = Activator.CreateInstance(conexiones, true);
+                Assert.Equal("N", conexiones.GetMethod("TestConexion", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(conexion, null));
             });
         }
 

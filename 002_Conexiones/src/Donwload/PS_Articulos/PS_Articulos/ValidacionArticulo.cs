@@ -422,11 +422,11 @@ namespace PS_Articulos
 		// * Inicio de rutinas privadas
 		// *****************************************************************************
 
-		internal static int iCodigoTipoArticulo = 0;
-		internal static string sCodigoArticulo = "";
-		internal static string sCodigoPpalArticulo = "";
-		internal static string sMensajeDevuelto = "";
-		internal static PSProyectos psProyectoActual = PSProyectos.PuntoDeVenta;
+		internal int iCodigoTipoArticulo = 0;
+		internal string sCodigoArticulo = "";
+		internal string sCodigoPpalArticulo = "";
+		internal string sMensajeDevuelto = "";
+		internal PSProyectos psProyectoActual = PSProyectos.PuntoDeVenta;
 
 		private static string EscaparValor(string Valor)
 		{
