@@ -12,9 +12,9 @@ compilar
 ejecucion=$(cd "$raiz" && mkdir -p "$CARPETA_EJECUCION" && cd "$CARPETA_EJECUCION" && pwd)
 sitio=$ejecucion/sitio
 rm -rf "$sitio" && mkdir -p "$sitio/bin" "$ejecucion/nginx"
-cp "$raiz/004_AppCode/sitio/WSEntradaAlmacen.svc" "$sitio/"
-sed "s/Port=[0-9]*/Port=$PUERTO_BD/" "$raiz/004_AppCode/sitio/Web.config" >"$sitio/Web.config"
-cp "$raiz"/004_AppCode/bin/Release/net48/*.dll "$sitio/bin/"
+cp "$raiz/WSEntradaAlmacen/sitio/WSEntradaAlmacen.svc" "$sitio/"
+sed "s/Port=[0-9]*/Port=$PUERTO_BD/" "$raiz/WSEntradaAlmacen/sitio/Web.config" >"$sitio/Web.config"
+cp "$raiz"/WSEntradaAlmacen/bin/Release/net48/*.dll "$sitio/bin/"
 
 cat >"$ejecucion/nginx/nginx.conf" <<NGINX
 worker_processes 1;
