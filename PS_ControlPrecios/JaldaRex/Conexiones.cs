@@ -193,9 +193,7 @@ namespace JaldaRex
 
         private static void abreConexion()
         {
-            var conexion = sTipo;
-
-            switch (conexion)
+            switch (sTipo)
             {
                 case ("MSSQL"):
                     conexionMSSQL.Open();
@@ -253,14 +251,13 @@ namespace JaldaRex
                 }
                 else
                 {
-                    DbCommand cmcmando = null;
-                    cmcmando = conexionMSSQL.CreateCommand();
-                    cmcmando.CommandText = cadena;
+                    DbCommand comando = conexionMSSQL.CreateCommand();
+                    comando.CommandText = cadena;
 
                     try
                     {
                         abreConexion();
-                        iRegistrosAfectadosEjecuta = cmcmando.ExecuteNonQuery();
+                        iRegistrosAfectadosEjecuta = comando.ExecuteNonQuery();
                         resultado = true;
                     }
                     catch (Exception ex)
@@ -289,8 +286,7 @@ namespace JaldaRex
             else
             {
                 DbProviderFactory proveedorDeFabrica = DbProviderFactories.GetFactory("System.Data.SqlClient");
-                DbCommand comando = null;
-                comando = proveedorDeFabrica.CreateCommand();
+                DbCommand comando = proveedorDeFabrica.CreateCommand();
                 comando.CommandText = sentencia;
                 comando.Connection = conexionMSSQL;
                 DbDataAdapter adaptador = proveedorDeFabrica.CreateDataAdapter();
@@ -312,13 +308,13 @@ namespace JaldaRex
             }
             else
             {
-                DbCommand cmcmando = conexionMSSQL.CreateCommand();
-                cmcmando.CommandText = sentencia;
+                DbCommand comando = conexionMSSQL.CreateCommand();
+                comando.CommandText = sentencia;
 
                 try
                 {
                     abreConexion();
-                    DbDataReader registros = cmcmando.ExecuteReader();
+                    DbDataReader registros = comando.ExecuteReader();
 
                     while (registros.Read())
                     {

@@ -47,8 +47,7 @@ namespace JaldaRex
         {
             string conn = conexion;
             conexionMySQL = null;
-            DbProviderFactory factory = null;
-            factory = System.Data.Common.DbProviderFactories.GetFactory("System.Data.Odbc");
+            DbProviderFactory factory = System.Data.Common.DbProviderFactories.GetFactory("System.Data.Odbc");
             conexionMySQL = factory.CreateConnection();
             conexionMySQL.ConnectionString = conn;
             try
@@ -175,9 +174,7 @@ namespace JaldaRex
                 }
                 factory = System.Data.Common.DbProviderFactories.GetFactory(namespaceproveedor);
 
-                DbCommand command;
-                command = null;
-                command = factory.CreateCommand();
+                DbCommand command = factory.CreateCommand();
                 command.CommandText = sentencia;
                 switch (TipoBaseDatos)
                 {
@@ -352,26 +349,26 @@ namespace JaldaRex
             
             return guardado;
         }
-        public static string sCadenaDeConexionGlobal1 = "";
-        public static string sMensajeDeError1 = "";
+        public static string sCadenaDeConexionGlobal = "";
+        public static string sMensajeDeError = "";
 
-        public static DbConnection Conexion1(String sCadenaDeConexion)
+        public static DbConnection Conexion(String sCadenaDeConexion)
         {
             DbConnection cnn;
             byte bytManejadorBDEmpresas = 0;
-            bytManejadorBDEmpresas = DevuelveManejadorBaseDeDatos1(sCadenaDeConexion);
-            cnn = Conexion1(sCadenaDeConexion, bytManejadorBDEmpresas);
+            bytManejadorBDEmpresas = DevuelveManejadorBaseDeDatos(sCadenaDeConexion);
+            cnn = Conexion(sCadenaDeConexion, bytManejadorBDEmpresas);
 
             return cnn;
         }
 
-        public static DbConnection Conexion1(String sCadenaDeConexion, byte bytManejadorBDEmpresas)
+        public static DbConnection Conexion(String sCadenaDeConexion, byte bytManejadorBDEmpresas)
         {
             DbConnection cnn = null;
             DbProviderFactory factory = null;
 
             if (bytManejadorBDEmpresas == 0)
-                bytManejadorBDEmpresas = DevuelveManejadorBaseDeDatos1(sCadenaDeConexion);
+                bytManejadorBDEmpresas = DevuelveManejadorBaseDeDatos(sCadenaDeConexion);
 
             if (bytManejadorBDEmpresas == 3)
             {
@@ -411,7 +408,7 @@ namespace JaldaRex
 
             try
             {
-                factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado1(bytManejadorBDEmpresas));
+                factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado(bytManejadorBDEmpresas));
                 cnn = factory.CreateConnection();
                 cnn.ConnectionString = sCadenaDeConexion;
                 cnn.Open();
@@ -420,14 +417,14 @@ namespace JaldaRex
             {
                 if ((cnn != null))
                     cnn = null;
-                sMensajeDeError1 = ex.ToString();
+                sMensajeDeError = ex.ToString();
             }
-            sCadenaDeConexionGlobal1 = sCadenaDeConexion;
+            sCadenaDeConexionGlobal = sCadenaDeConexion;
 
             return cnn;
         }
 
-        public static byte DevuelveManejadorBaseDeDatos1(string sCadenaDeConexion)
+        public static byte DevuelveManejadorBaseDeDatos(string sCadenaDeConexion)
         {
             byte bytManejadorBaseDeDatos = 0;
             if (sCadenaDeConexion.StartsWith("Provider=Microsoft.Jet.OLEDB"))
@@ -445,7 +442,7 @@ namespace JaldaRex
             return bytManejadorBaseDeDatos;
         }
 
-        public static string ManejadorSeleccionado1(byte bytManejadorBaseDeDatos)
+        public static string ManejadorSeleccionado(byte bytManejadorBaseDeDatos)
         {
             string sManejadorSeleccionado = "";
             switch (bytManejadorBaseDeDatos)
@@ -463,47 +460,47 @@ namespace JaldaRex
             return sManejadorSeleccionado;
         }
 
-        public static DbDataReader DevuelveDataReader1(DbConnection cnxBaseDatos, string sSentencia)
+        public static DbDataReader DevuelveDataReader(DbConnection cnxBaseDatos, string sSentencia)
         {
             DbDataReader drdBaseDatos;
             DbProviderFactory factory = null;
             byte bytManejador = 0;
-            bytManejador = DevuelveManejadorBaseDeDatos1(cnxBaseDatos.ConnectionString);
+            bytManejador = DevuelveManejadorBaseDeDatos(cnxBaseDatos.ConnectionString);
 
-            factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado1(bytManejador));
-            var cmdComando1 = factory.CreateCommand();
-            cmdComando1.CommandText = sSentencia;
-            cmdComando1.Connection = cnxBaseDatos;
-            drdBaseDatos = cmdComando1.ExecuteReader();
-            cmdComando1.Dispose();
+            factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado(bytManejador));
+            var cmdComando = factory.CreateCommand();
+            cmdComando.CommandText = sSentencia;
+            cmdComando.Connection = cnxBaseDatos;
+            drdBaseDatos = cmdComando.ExecuteReader();
+            cmdComando.Dispose();
             return drdBaseDatos;
         }
 
-        public static DataTable DevuelveDataTable1(DbConnection cnxBaseDatos, string sSentencia)
+        public static DataTable DevuelveDataTable(DbConnection cnxBaseDatos, string sSentencia)
         {
             DbDataAdapter dbaAdaptador;
             DataTable dtDataTable;
 
             DbProviderFactory factory = null;
             byte bytManejador = 0;
-            bytManejador = DevuelveManejadorBaseDeDatos1(cnxBaseDatos.ConnectionString);
+            bytManejador = DevuelveManejadorBaseDeDatos(cnxBaseDatos.ConnectionString);
 
-            factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado1(bytManejador));
+            factory = System.Data.Common.DbProviderFactories.GetFactory(ManejadorSeleccionado(bytManejador));
 
             
-            var cmdComando1 = factory.CreateCommand();
-            cmdComando1.CommandText = sSentencia;
-            cmdComando1.Connection = cnxBaseDatos;
+            var cmdComando = factory.CreateCommand();
+            cmdComando.CommandText = sSentencia;
+            cmdComando.Connection = cnxBaseDatos;
             dbaAdaptador = factory.CreateDataAdapter();
-            dbaAdaptador.SelectCommand = cmdComando1;
+            dbaAdaptador.SelectCommand = cmdComando;
             dtDataTable = new DataTable();
             dbaAdaptador.Fill(dtDataTable);
-            cmdComando1.Dispose();
+            cmdComando.Dispose();
             
             return dtDataTable;
         }
 
-        public static string DevuelveValorConSentencia1(DbConnection cnxBaseDatos, string sSentencia)
+        public static string DevuelveValorConSentencia(DbConnection cnxBaseDatos, string sSentencia)
         {
             var cmdCommand = cnxBaseDatos.CreateCommand();
             cmdCommand.CommandText = sSentencia;
@@ -525,14 +522,14 @@ namespace JaldaRex
             cmdCommand.Dispose();
             return sValorDevuelto;
         }
-        public static bool EjecutaSentencia1(DbConnection cnxBaseDatos, string sSentencia)
+        public static bool EjecutaSentencia(DbConnection cnxBaseDatos, string sSentencia)
         {
             int iRegistrosAfectados = 0;
-            return EjecutaSentencia1(cnxBaseDatos, sSentencia, ref iRegistrosAfectados);
+            return EjecutaSentencia(cnxBaseDatos, sSentencia, ref iRegistrosAfectados);
         }
-        public static bool EjecutaSentencia1(DbConnection cnxBaseDatos, string sSentencia, ref int iRegistrosAfectados)
+        public static bool EjecutaSentencia(DbConnection cnxBaseDatos, string sSentencia, ref int iRegistrosAfectados)
         {
-            DbDataReader drdTemporal1;
+            DbDataReader drdTemporal;
             bool bytRegresaValor = false;
             if (sSentencia != "")
             {
@@ -540,17 +537,17 @@ namespace JaldaRex
                 cmdCommand.CommandText = sSentencia;
                 try
                 {
-                    drdTemporal1 = cmdCommand.ExecuteReader();
-                    iRegistrosAfectados = drdTemporal1.RecordsAffected;
+                    drdTemporal = cmdCommand.ExecuteReader();
+                    iRegistrosAfectados = drdTemporal.RecordsAffected;
                     bytRegresaValor = true;
-                    drdTemporal1.Close();
-                    drdTemporal1.Dispose();
+                    drdTemporal.Close();
+                    drdTemporal.Dispose();
                 }
                 catch (Exception ex)
                 {
                     iRegistrosAfectados = 0;
                     bytRegresaValor = false;
-                    sMensajeDeError1 = ex.ToString();
+                    sMensajeDeError = ex.ToString();
                 }
                 cmdCommand.Dispose();
             }
