@@ -115,8 +115,7 @@ namespace PS_Articulos
 			CodigoDeArticulo = CodigoPrincipalArticulo(CadenaDeConexion, CodigoDeArticulo);
 
 			//Validacion los la restricciones segun en Horario de activacion
-			DataTable dtRestriccion = new DataTable();
-			dtRestriccion = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT * FROM tblArtRestringe " +
+			DataTable dtRestriccion = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT * FROM tblArtRestringe " +
 								"WHERE (COD1_ART='" + EscaparValor(CodigoDeArticulo) + "');" );
 
 			if (dtRestriccion.Rows.Count!=0)
@@ -217,8 +216,7 @@ namespace PS_Articulos
 			CodigoDelSegmentable = CodigoPrincipalArticulo(CadenaDeConexion, CodigoDelSegmentable);
 			JaldaRex.Conexiones.Conexion(CadenaDeConexion);
 
-			DataTable dtSegmento = new DataTable();
-			dtSegmento = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_ART FROM tblSegmentables " +
+			DataTable dtSegmento = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_ART FROM tblSegmentables " +
 								"WHERE COD_SEG='" + EscaparValor(sCodigoPpalArticulo) + "';");
 			if (dtSegmento.Rows.Count!=0)
 				for (int i=0;i<dtSegmento.Rows.Count;i++)
@@ -325,21 +323,20 @@ namespace PS_Articulos
 			if ((bCodigoValido==true) && (ValidacionDeArticulo(CadenaDeConexion, sCodigoArticulo, PSValidacionDeArticulo.EsSegmento)))
 			{
 				sMensajeDevuelto = "";			
-				DataTable dtMagnificador = new DataTable();
-				dtMagnificador = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_ART,COD_SEG FROM tblSegmentables " +
+				DataTable dtSegmentables = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_ART,COD_SEG FROM tblSegmentables " +
 									"WHERE COD_SEG='" + EscaparValor(sCodigoArticulo) + "';");
-				if (dtMagnificador.Rows.Count!=0)
-					for (int i=0;i<dtMagnificador.Rows.Count;i++)
+				if (dtSegmentables.Rows.Count!=0)
+					for (int i=0;i<dtSegmentables.Rows.Count;i++)
 					{
-						if (dtMagnificador.Rows[i]["COD_ART"].ToString() != CodigoDelSegmentable)
+						if (dtSegmentables.Rows[i]["COD_ART"].ToString() != CodigoDelSegmentable)
 						{
 							bCodigoValido = false;							
 							sMensajeDevuelto = "El artículo es segmento de otro segmentable";
 							break;
 						}
 					}			
-				dtMagnificador.Clear();
-				dtMagnificador.Dispose();
+				dtSegmentables.Clear();
+				dtSegmentables.Dispose();
 			}
 
 			if (bCodigoValido==true)
@@ -365,21 +362,20 @@ namespace PS_Articulos
 
 			if (bCodigoValido==true)
 			{
-				DataTable dtMagnificador = new DataTable();
-				dtMagnificador = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_IMP,IMP2_ART FROM tblCatArticulos " +
+				DataTable dtImpuestos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_IMP,IMP2_ART FROM tblCatArticulos " +
 									"WHERE (COD1_ART='" + EscaparValor(sCodigoArticulo) + "');");
-				if (dtMagnificador.Rows.Count!=0)
+				if (dtImpuestos.Rows.Count!=0)
 				{
-					if (Convert.ToInt32(dtMagnificador.Rows[0]["COD_IMP"].ToString())!=Impuesto1 ||
-						Convert.ToInt32(dtMagnificador.Rows[0]["IMP2_ART"].ToString())!=Impuesto2)
+					if (Convert.ToInt32(dtImpuestos.Rows[0]["COD_IMP"].ToString())!=Impuesto1 ||
+						Convert.ToInt32(dtImpuestos.Rows[0]["IMP2_ART"].ToString())!=Impuesto2)
 					{
 						bCodigoValido = false;
 						sMensajeDevuelto = "Los impuestos del segmento no corresponden a los de su segmentable";
 					}
 				}
 				
-				dtMagnificador.Clear();
-				dtMagnificador.Dispose();
+				dtImpuestos.Clear();
+				dtImpuestos.Dispose();
 			}
 
 			if ((bCodigoValido==false) && (DevolverMensajeEspecifico==false))
@@ -397,21 +393,20 @@ namespace PS_Articulos
 
 			JaldaRex.Conexiones.Conexion(CadenaDeConexion);
 
-			DataTable dtMagnificador = new DataTable();
-			dtMagnificador = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_TIP FROM tblArtTiposAlmacen " +
+			DataTable dtTiposAlmacen = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_TIP FROM tblArtTiposAlmacen " +
 								"WHERE COD1_ART= '" + EscaparValor(sCodigoArticulo) + "'");
-			if (dtMagnificador.Rows.Count!=0)
-				for (int i=0;i<dtMagnificador.Rows.Count;i++)
+			if (dtTiposAlmacen.Rows.Count!=0)
+				for (int i=0;i<dtTiposAlmacen.Rows.Count;i++)
 				{
-					if ((Convert.ToInt32(dtMagnificador.Rows[i]["COD_TIP"].ToString())==1)||(Convert.ToInt32(dtMagnificador.Rows[i]["COD_TIP"].ToString())>3))
+					if ((Convert.ToInt32(dtTiposAlmacen.Rows[i]["COD_TIP"].ToString())==1)||(Convert.ToInt32(dtTiposAlmacen.Rows[i]["COD_TIP"].ToString())>3))
 					{
 						bCodigoValido = true;
 					}
 				}
 			else
 				bCodigoValido = true;
-			dtMagnificador.Clear();
-			dtMagnificador.Dispose();
+			dtTiposAlmacen.Clear();
+			dtTiposAlmacen.Dispose();
 			if (bCodigoValido==false)
 				sMensajeDevuelto = "El Artículo no pertenece al almacén";
 			return bCodigoValido;
@@ -466,7 +461,7 @@ namespace PS_Articulos
 				iCodigo = PSTipoDeCodigo.EsCodigoPrincipal;
 			}
 
-			if ((int)iCodigo == 0)
+			if (iCodigo == PSTipoDeCodigo.NoExiste)
 				if (JaldaRex.Conexiones.DevuelveValorConSentencia(CadenaDeConexion, "SELECT COD_ART FROM tblCodArticuloExtra " +
 								"WHERE CODART_EXTRA='" + EscaparValor(CodigoDeArticulo) + "';").Length>0)
 				{
@@ -489,48 +484,48 @@ namespace PS_Articulos
 			string sCodigoPpalEscapado = EscaparValor(sCodigoPpalArticulo);
 
 			string sMensajeEnError = "";
-			switch (Convert.ToInt16(OpcionDeValidacion))
+			switch (OpcionDeValidacion)
 			{
-				case (int)PSValidacionDeArticulo.EsArticuloReservado:
+				case PSValidacionDeArticulo.EsArticuloReservado:
 					sMensajeEnError = "Artículo reservado";
 					break;
-				case (int)PSValidacionDeArticulo.EsServicio:
+				case PSValidacionDeArticulo.EsServicio:
 					sMensajeEnError = "El código pertenece a un servicio";
 					break;
-				case (int)PSValidacionDeArticulo.EsTiempoAire:
+				case PSValidacionDeArticulo.EsTiempoAire:
 					sMensajeEnError = "El código pertenece a recarga electrónica de tiempo aire";
 					break;
-				case (int)PSValidacionDeArticulo.EsPaquete:
+				case PSValidacionDeArticulo.EsPaquete:
 					sMensajeEnError = "El Artículo es paquete";
 					break;
-				case (int)PSValidacionDeArticulo.EstaEnPaquete:
+				case PSValidacionDeArticulo.EstaEnPaquete:
 					sMensajeEnError = "El Artículo pertenece a un paquete.";
 					break;
-				case (int)PSValidacionDeArticulo.EsPaqueteDependiente:
+				case PSValidacionDeArticulo.EsPaqueteDependiente:
 					sMensajeEnError = "El artículo es un paquete dependiente. No puede ser inventariado";
 					break;
-				case (int)PSValidacionDeArticulo.EsRecetaBase:
+				case PSValidacionDeArticulo.EsRecetaBase:
 					sMensajeEnError = "El código pertenece a una receta base";
 					break;
-				case (int)PSValidacionDeArticulo.EsRecetaModificable:
+				case PSValidacionDeArticulo.EsRecetaModificable:
 					sMensajeEnError = "El código pertenece a una receta modificable";
 					break;
-				case (int)PSValidacionDeArticulo.EsSegmento:
+				case PSValidacionDeArticulo.EsSegmento:
 					sMensajeEnError = "El artículo es segmento";
 					break;
-				case (int)PSValidacionDeArticulo.EsSegmentable:
+				case PSValidacionDeArticulo.EsSegmentable:
 					sMensajeEnError = "El artículo es segmentable";
 					break;
-				case (int)PSValidacionDeArticulo.EsPaquetePromocion:
+				case PSValidacionDeArticulo.EsPaquetePromocion:
 					sMensajeEnError = "El Artículo es paquete";
 					break;
-				case (int)PSValidacionDeArticulo.EstaEnPaquetePromo:
+				case PSValidacionDeArticulo.EstaEnPaquetePromo:
 					sMensajeEnError = "El Artículo pertenece a un paquete";
 					break;
-				case (int)PSValidacionDeArticulo.EnAgrupaBloqueada:
+				case PSValidacionDeArticulo.EnAgrupaBloqueada:
 					sMensajeEnError = "El artículo pertenece a una agrupación bloqueada";
 					break;
-				case (int)PSValidacionDeArticulo.EnAgrupaPermCambiaPrecio:
+				case PSValidacionDeArticulo.EnAgrupaPermCambiaPrecio:
 					sMensajeEnError = "El artículo pertenece a una agrupación bloqueada que permite cambio de precios";
 					break;
 			}
@@ -540,86 +535,86 @@ namespace PS_Articulos
 			string sCadenaDeBusqueda = "";
 			DataTable dtValidacionDeArticulo = new DataTable();
 			
-			switch (Convert.ToInt16(OpcionDeValidacion))
+			switch (OpcionDeValidacion)
 			{
-				case (int)PSValidacionDeArticulo.Existe:
+				case PSValidacionDeArticulo.Existe:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE COD1_ART='" + 
 											sCodigoPpalEscapado + "';";
 					break;
-				case (int)PSValidacionDeArticulo.EsArticuloReservado:
+				case PSValidacionDeArticulo.EsArticuloReservado:
 					if (CodigoDeArticulo=="VTADIA" || 
 						CodigoDeArticulo=="DEPURADO" || 
 						CodigoDeArticulo=="PSECOMISION" ||
 						CodigoDeArticulo=="PS_CFDI33_GLOBAL_SAT")
 						bRegistroEncontrado = true;
 					break;
-				case (int)PSValidacionDeArticulo.EstaCaducidadActiva:
+				case PSValidacionDeArticulo.EstaCaducidadActiva:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (ART_CAD<>0);";
 					break;
-				case (int)PSValidacionDeArticulo.EsProducto:
+				case PSValidacionDeArticulo.EsProducto:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (COD_TIPO=1);";
 					break;
-				case (int)PSValidacionDeArticulo.EsServicio:
+				case PSValidacionDeArticulo.EsServicio:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (ES_SERVICIO<>0);";
 					break;
-				case (int)PSValidacionDeArticulo.EsTiempoAire:
+				case PSValidacionDeArticulo.EsTiempoAire:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblMontosTA WHERE CLAVE_TA='" + 
 						sCodigoPpalEscapado + "';";
 					break;
-				case (int)PSValidacionDeArticulo.EsPaquete:
+				case PSValidacionDeArticulo.EsPaquete:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (ART_PAQ<>0);";
 					break;
-				case (int)PSValidacionDeArticulo.EstaEnPaquete:
+				case PSValidacionDeArticulo.EstaEnPaquete:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblRenPaquetes WHERE COD1_ART='" + 
 						sCodigoPpalEscapado + "';";
 					break;
-				case (int)PSValidacionDeArticulo.EsPaqueteDependiente:
+				case PSValidacionDeArticulo.EsPaqueteDependiente:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblEncPaquetes WHERE (COD1_PAQ='" +
 						sCodigoPpalEscapado + "') AND (ES_DEPEND=1);";
 					break;
-				case (int)PSValidacionDeArticulo.EstaEnPaqueteDependiente:
+				case PSValidacionDeArticulo.EstaEnPaqueteDependiente:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL " + 
 						"FROM tblEncPaquetes INNER JOIN tblRenPaquetes ON " +
 						"tblEncPaquetes.COD1_PAQ=tblRenPaquetes.COD1_PAQ " +
 						"WHERE (COD1_ART='" + sCodigoPpalEscapado + "') AND (ES_DEPEND=1);";
 					break;
-				case (int)PSValidacionDeArticulo.EsRecetaBase:
+				case PSValidacionDeArticulo.EsRecetaBase:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblEncPaquetes WHERE (COD1_PAQ='" +
 						sCodigoPpalEscapado + "') AND (REC_BASE<>0);";
 					break;
-				case (int)PSValidacionDeArticulo.EsRecetaModificable:
+				case PSValidacionDeArticulo.EsRecetaModificable:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblEncPaquetes WHERE (COD1_PAQ='" +
 						sCodigoPpalEscapado + "') AND (REC_MODIF<>0);";
 					break;
-				case (int)PSValidacionDeArticulo.EsSegmento:
+				case PSValidacionDeArticulo.EsSegmento:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (COD_TIPO=3);";
 					break;
-				case (int)PSValidacionDeArticulo.EsSegmentable:
+				case PSValidacionDeArticulo.EsSegmentable:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (COD_TIPO=2);";
 					break;
-				case (int)PSValidacionDeArticulo.VentaSoloUnidadBase:
+				case PSValidacionDeArticulo.VentaSoloUnidadBase:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (VTA_SOLOBASE=1);";
 					break;
-				case (int)PSValidacionDeArticulo.VentaPermitida:
+				case PSValidacionDeArticulo.VentaPermitida:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (VTA_SOLOBASE<>2);";
 					break;
-				case (int)PSValidacionDeArticulo.EsMercancia_y_Consignacion:
+				case PSValidacionDeArticulo.EsMercancia_y_Consignacion:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblArtTiposAlmacen WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (COD_TIP IN(1,4,5,6));";
 					break;
-				case (int)PSValidacionDeArticulo.EsMercancia:
+				case PSValidacionDeArticulo.EsMercancia:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblArtTiposAlmacen WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (COD_TIP = 1);";
 					break;
-				case (int)PSValidacionDeArticulo.EsSoloMercancia:
+				case PSValidacionDeArticulo.EsSoloMercancia:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblArtTiposAlmacen WHERE (COD1_ART='" +
 						sCodigoPpalEscapado + "') AND (COD_TIP = 1);";							
 					dtValidacionDeArticulo = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, sCadenaDeBusqueda);
@@ -638,12 +633,12 @@ namespace PS_Articulos
 					}
 					sCadenaDeBusqueda = "";
 					break;
-				case (int)PSValidacionDeArticulo.EnAgrupaBloqueada:
+				case PSValidacionDeArticulo.EnAgrupaBloqueada:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblGpoArticulos " + 
 						"INNER JOIN tblCatAgrupacionArt ON tblGpoArticulos.COD_AGR=tblCatAgrupacionArt.COD_AGR " +
 						"WHERE (COD1_ART='" + sCodigoPpalEscapado + "') AND ((BLOQ_CAMBIO<>0) AND (BLOQ_PCIO<>0));";
 					break;
-				case (int)PSValidacionDeArticulo.EnAgrupaPermCambiaPrecio:
+				case PSValidacionDeArticulo.EnAgrupaPermCambiaPrecio:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblGpoArticulos " + 
 						"INNER JOIN tblCatAgrupacionArt ON tblGpoArticulos.COD_AGR=tblCatAgrupacionArt.COD_AGR " +
 						"WHERE (COD1_ART='" + sCodigoPpalEscapado + "') AND (BLOQ_PCIO=0);";							
@@ -664,7 +659,7 @@ namespace PS_Articulos
 					}					
 					sCadenaDeBusqueda = "";
 					break;
-				case (int)PSValidacionDeArticulo.EnAgrupacionLibre:
+				case PSValidacionDeArticulo.EnAgrupacionLibre:
 					bRegistroEncontrado = true;
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblGpoArticulos " + 
 						"INNER JOIN tblCatAgrupacionArt ON tblGpoArticulos.COD_AGR=tblCatAgrupacionArt.COD_AGR " +
@@ -676,11 +671,11 @@ namespace PS_Articulos
 					
 					sCadenaDeBusqueda = "";
 					break;
-				case (int)PSValidacionDeArticulo.EsPaquetePromocion:
+				case PSValidacionDeArticulo.EsPaquetePromocion:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL FROM tblEncPaquetes WHERE (COD1_PAQ='" +
 						sCodigoPpalEscapado + "') AND (ES_DEPEND=2);";
 					break;
-				case (int)PSValidacionDeArticulo.EstaEnPaquetePromo:
+				case PSValidacionDeArticulo.EstaEnPaquetePromo:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS CAMPO_VAL " + 
 						"FROM tblEncPaquetes INNER JOIN tblRenPaquetes ON " +
 						"tblEncPaquetes.COD1_PAQ=tblRenPaquetes.COD1_PAQ " +
@@ -718,9 +713,9 @@ namespace PS_Articulos
 
 			string sCodigoEscapado = EscaparValor(sCodigoPpalArticulo);
 
-			switch (Convert.ToInt16(OpcionDeValidacion))
+			switch (OpcionDeValidacion)
 			{
-				case (int)PSValidacionDeMovimientos.Hay_Movimientos:
+				case PSValidacionDeMovimientos.Hay_Movimientos:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblRenAlmacen " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					sCadBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblCostos " +
@@ -734,7 +729,7 @@ namespace PS_Articulos
 					sCadenaCompras = "SELECT COUNT(*) AS REGISTROS FROM tblComprasRen " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					break;
-				case (int)PSValidacionDeMovimientos.Hay_MovimientosDeAlmacen:
+				case PSValidacionDeMovimientos.Hay_MovimientosDeAlmacen:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblRenAlmacen " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					sCadBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblCostos " +
@@ -742,29 +737,29 @@ namespace PS_Articulos
 					sCadenaCapas = "SELECT COUNT(*) AS REGISTROS FROM tblAdicionalCapas " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					break;
-				case (int)PSValidacionDeMovimientos.Hay_CapasDeCostos:
+				case PSValidacionDeMovimientos.Hay_CapasDeCostos:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblCostos " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					sCadBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblAdicionalCapas " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					break;						
-				case (int)PSValidacionDeMovimientos.Hay_EntradasDeAlmacen:
+				case PSValidacionDeMovimientos.Hay_EntradasDeAlmacen:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblRenAlmacen " + 
 						"INNER JOIN tblGralAlmacen ON tblRenAlmacen.REF_MOV=tblGralAlmacen.REF_MOV AND CON_GRL='EALM' " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					break;
-				case (int)PSValidacionDeMovimientos.Hay_SalidasDeAlmacen:
+				case PSValidacionDeMovimientos.Hay_SalidasDeAlmacen:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblRenAlmacen " + 
 						"INNER JOIN tblGralAlmacen ON tblRenAlmacen.REF_MOV=tblGralAlmacen.REF_MOV AND CON_GRL='SALM' " +
 						"WHERE (COD1_ART='" + sCodigoEscapado + "');";
 					break;
-				case (int)PSValidacionDeMovimientos.Hay_Ventas:
+				case PSValidacionDeMovimientos.Hay_Ventas:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblRenVentas WHERE (COD1_ART='" +
 						sCodigoEscapado + "');";
 					sCadBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblFacturasRen WHERE (COD1_ART='" +
 						sCodigoEscapado + "');";
 					break;
-				case (int)PSValidacionDeMovimientos.Hay_Compras:
+				case PSValidacionDeMovimientos.Hay_Compras:
 					sCadenaDeBusqueda = "SELECT COUNT(*) AS REGISTROS FROM tblComprasRen WHERE (COD1_ART='" +
 						sCodigoEscapado + "');";
 					break;
