@@ -273,8 +273,7 @@ namespace PS_Articulos
 			sCodigoArtic = varArtVal.CodigoPrincipalDelArticulo(CadenaDeConexion, CodigoDeArticulo);
 			bEsTiempoAire = varArtVal.ValidarArticulo(CadenaDeConexion, CodigoDeArticulo, PS_Articulos.ValidacionArticulo.PSValidacionDeArticulo.EsTiempoAire);
 			Conexiones.Conexion(CadenaDeConexion);
-			DataTable TABLA = new DataTable();
-			TABLA = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD1_ART,DES1_ART,DES2_ART,COD_IMP,IMP2_ART,COD_MON,FEC_UCO,FEC_UCP,FEC_ING,PTO_MAR,REST_PTOS,ART_CAD FROM tblCatArticulos WHERE COD1_ART='" + EscapaTexto(sCodigoArtic) + "';");
+			DataTable TABLA = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD1_ART,DES1_ART,DES2_ART,COD_IMP,IMP2_ART,COD_MON,FEC_UCO,FEC_UCP,FEC_ING,PTO_MAR,REST_PTOS,ART_CAD FROM tblCatArticulos WHERE COD1_ART='" + EscapaTexto(sCodigoArtic) + "';");
 			if (TABLA.Rows.Count != 0) {
 				sDescripcion1 = TABLA.Rows[0]["DES1_ART"].ToString();
 				sDescripcion2 = TABLA.Rows[0]["DES2_ART"].ToString();

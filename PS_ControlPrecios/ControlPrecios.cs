@@ -44,9 +44,7 @@ namespace PS_ControlPrecios
 
             Conexiones.Conexion(CadenaDeConexion);
 
-            System.Data.DataTable dtDatosParametros = new System.Data.DataTable();
-
-            dtDatosParametros = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT ACT_PRECOM,UND_PRECOM FROM tblParametrosGenerales;");
+            System.Data.DataTable dtDatosParametros = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT ACT_PRECOM,UND_PRECOM FROM tblParametrosGenerales;");
             if (dtDatosParametros.Rows.Count != 0)
             {
                 bytActualizarPreciosEnCompras = Convert.ToByte(dtDatosParametros.Rows[0]["ACT_PRECOM"].ToString());
@@ -80,9 +78,7 @@ namespace PS_ControlPrecios
                 matPrecios[10, i] = "0";
                 matPrecios[11, i] = decCosto.ToString();
 
-                System.Data.DataTable dtMargen = new System.Data.DataTable();
-
-                dtMargen = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PTO_MAR FROM tblCatArticulos WHERE COD1_ART=@COD1_ART;",
+                System.Data.DataTable dtMargen = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PTO_MAR FROM tblCatArticulos WHERE COD1_ART=@COD1_ART;",
                     new Dictionary<string, object> { { "@COD1_ART", sCodArt } });
                 if (dtMargen.Rows.Count != 0)
                 {
@@ -102,9 +98,7 @@ namespace PS_ControlPrecios
 
                 if (decMargenUtilidad > 0)
                 {
-                    System.Data.DataTable dtTotLis = new System.Data.DataTable();
-
-                    dtTotLis = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COUNT(COD_LISTA) AS TOTLISTAS FROM tblPrecios WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND) AND (COD_LISTA<>1) ORDER BY COD1_ART;",
+                    System.Data.DataTable dtTotLis = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COUNT(COD_LISTA) AS TOTLISTAS FROM tblPrecios WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND) AND (COD_LISTA<>1) ORDER BY COD1_ART;",
                         new Dictionary<string, object> { { "@COD1_ART", sCodArt }, { "@COD_UND", sCodUnd } });
                     if (dtTotLis.Rows.Count != 0)
                     {
@@ -134,7 +128,6 @@ namespace PS_ControlPrecios
 
                 //OBTIENE IMPUESTO.
                 decImpuesto = 0;
-                dtListas = new System.Data.DataTable();
                 dtListas = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT IMPTO_IMP FROM tblUndCosPreArt WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND);",
                     new Dictionary<string, object> { { "@COD1_ART", sCodArt }, { "@COD_UND", sCodUnd } });
                 if (dtListas.Rows.Count != 0)
@@ -157,9 +150,7 @@ namespace PS_ControlPrecios
                 }
                 else
                 {
-                    System.Data.DataTable dtUndCosPreArt = new System.Data.DataTable();
-
-                    dtUndCosPreArt = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_UND,PRE_IVA FROM tblUndCosPreArt WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND);",
+                    System.Data.DataTable dtUndCosPreArt = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRE_UND,PRE_IVA FROM tblUndCosPreArt WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND);",
                         new Dictionary<string, object> { { "@COD1_ART", sCodArt }, { "@COD_UND", sCodUnd } });
                     if (dtUndCosPreArt.Rows.Count != 0)
                     {
@@ -211,9 +202,7 @@ namespace PS_ControlPrecios
 
                 if (decMargenUtilidad > 0)
                 {
-                    System.Data.DataTable dtListas = new System.Data.DataTable();
-
-                    dtListas = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_PRECIO,COD_LISTA FROM tblPrecios WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND) AND (COD_LISTA<>1) ORDER BY COD1_ART;",
+                    System.Data.DataTable dtListas = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_PRECIO,COD_LISTA FROM tblPrecios WHERE (COD1_ART=@COD1_ART) AND (COD_UND=@COD_UND) AND (COD_LISTA<>1) ORDER BY COD1_ART;",
                         new Dictionary<string, object> { { "@COD1_ART", sCodArt }, { "@COD_UND", sCodUnd } });
                     if (dtListas.Rows.Count != 0)
                     {

@@ -28,9 +28,7 @@ namespace PS_ControlPrecios
 
             retorno = true;
 
-            System.Data.DataTable dtDatosUsuario = new System.Data.DataTable();
-
-            dtDatosUsuario = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT MAX_DES FROM tblUsuarios WHERE COD_USU=@COD_USU;",
+            System.Data.DataTable dtDatosUsuario = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT MAX_DES FROM tblUsuarios WHERE COD_USU=@COD_USU;",
                 new Dictionary<string, object> { { "@COD_USU", CodigoDeUsuario } });
             if (dtDatosUsuario.Rows.Count != 0)
             {
@@ -60,9 +58,7 @@ namespace PS_ControlPrecios
 
             retorno = true;
 
-            System.Data.DataTable dtDatosUsuario = new System.Data.DataTable();
-
-            dtDatosUsuario = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT MAX_DES FROM tblUsuarios WHERE COD_USU=@COD_USU;",
+            System.Data.DataTable dtDatosUsuario = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT MAX_DES FROM tblUsuarios WHERE COD_USU=@COD_USU;",
                 new Dictionary<string, object> { { "@COD_USU", CodigoDeUsuario } });
             if (dtDatosUsuario.Rows.Count != 0)
             {

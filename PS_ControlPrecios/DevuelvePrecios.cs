@@ -324,8 +324,7 @@ namespace PS_ControlPrecios
 			}
 
             string sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART=@articulo) AND COD_UND=@unidad)";
-            DataTable tblUndCosPre = new DataTable();
-            tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre,
+            DataTable tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre,
                 new Dictionary<string, object> { { "@articulo", sCodigoPrincipal }, { "@unidad", sLaUnidad } });
             if (tblUndCosPre.Rows.Count != 0)
             {
@@ -508,9 +507,7 @@ namespace PS_ControlPrecios
         public bool DevuelvePrecioDeOferta(string CadenaDeConexion, string 
             CodigoDeArticulo, string OfertaActiva, string CodigoDeCliente)
         {
-            bool bRegresaResultado = false;
-            bRegresaResultado = this.DevuelvePrecioDeOferta(CadenaDeConexion, CodigoDeArticulo, OfertaActiva, CodigoDeCliente, "");
-            return bRegresaResultado;
+            return this.DevuelvePrecioDeOferta(CadenaDeConexion, CodigoDeArticulo, OfertaActiva, CodigoDeCliente, "");
         }
 
         /// <summary>
@@ -605,8 +602,7 @@ namespace PS_ControlPrecios
             {
                 sSqlUndCosPre = "SELECT PRE_UND,PRE_IVA,COD_UND,EQV_UND,COS_PRO,COS_UCO,COS_REP,IMPTO_IMP FROM tblUndCosPreArt WHERE ((COD1_ART=@articulo) AND COD_UND=@unidad);";
             }
-            DataTable tblUndCosPre = new DataTable();
-            tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre,
+            DataTable tblUndCosPre = Conexiones.DevuelveDataTable(CadenaDeConexion, sSqlUndCosPre,
                 new Dictionary<string, object> { { "@articulo", sCodigo1Articulo }, { "@unidad", UnidadDeSalida } });
             if (tblUndCosPre.Rows.Count != 0)
             {
@@ -1290,15 +1286,12 @@ namespace PS_ControlPrecios
             sClaveEncontrada = Conexiones.DevuelveValorConSentencia(CadenaDeConexion, "SELECT FOR_PRECIO FROM tblPrecios " +
                 "WHERE (COD1_ART=@articulo) AND (COD_UND=@unidad) AND (COD_PRECIO=@lista);", parametrosLista);
 
-            DataTable tblRegresaDatos = new DataTable();
-            
-            tblRegresaDatos = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_IMP,IMP2_ART,IMPTO_IMP,COS_UCO,EQV_UND," + 
+            DataTable tblRegresaDatos = Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COD_IMP,IMP2_ART,IMPTO_IMP,COS_UCO,EQV_UND," + 
                 "tblCatArticulos.COD1_ART,DES1_ART,COD_UND,PTO_MAR,COD_MON,FEC_UCO,FEC_UCP,FEC_ING,PRE_UND,PRE_IVA,COS_PRO,COS_REP FROM " +
                 "tblCatArticulos INNER JOIN tblUndCosPreArt ON tblCatArticulos.COD1_ART=tblUndCosPreArt.COD1_ART WHERE "+
                 "tblCatArticulos.COD1_ART=@articulo AND COD_UND=@unidad;", parametrosLista);
             if (tblRegresaDatos.Rows.Count != 0)
             {
-                cImpuestoPorImporte = new decimal();
                 cImpuestoPorImporte = Convert.ToDecimal(tblRegresaDatos.Rows[0]["IMPTO_IMP"].ToString());
                 Convert.ToDecimal(tblRegresaDatos.Rows[0]["EQV_UND"].ToString());
                 sPrecioConImpuesto = tblRegresaDatos.Rows[0]["PRE_IVA"].ToString();
@@ -1453,8 +1446,7 @@ namespace PS_ControlPrecios
             dPrecioOriginalConImpuesto = cPrecioConImpuesto;
             cDescuentoDelCliente = 0;
             sSaldoClienteParaEvaluador = "0";
-            DataTable tblDatosCliente = new DataTable();
-            tblDatosCliente = Conexiones.DevuelveDataTable(conexionDB, 
+            DataTable tblDatosCliente = Conexiones.DevuelveDataTable(conexionDB, 
                 "SELECT POR_DES,SAL_CLI,FEC_ING,FEC_UVEN,FEC_UPAG FROM tblCatClientes WHERE COD_CLI=@cliente;",
                 new Dictionary<string, object> { { "@cliente", sCodigoDelCliente } });
 
@@ -1536,8 +1528,7 @@ namespace PS_ControlPrecios
         private static void DevuelvePrecioDeLista(string conexionDB, string sCodigoArticuloLista, string sUnidadLista, 
             int iCodigoListaPrecios, ref decimal cPrecioListaSinImpuesto, ref decimal cPrecioListaConImpuesto, decimal cTipoDeCambio)
         {
-            DataTable tblLista = new DataTable();
-			tblLista = Conexiones.DevuelveDataTable(conexionDB, "SELECT PRE_ART,PRE_IVA FROM tblPrecios WHERE COD1_ART=@articulo AND COD_UND=@unidad AND COD_LISTA=" + iCodigoListaPrecios + ";",
+            DataTable tblLista = Conexiones.DevuelveDataTable(conexionDB, "SELECT PRE_ART,PRE_IVA FROM tblPrecios WHERE COD1_ART=@articulo AND COD_UND=@unidad AND COD_LISTA=" + iCodigoListaPrecios + ";",
 				new Dictionary<string, object> { { "@articulo", sCodigoArticuloLista }, { "@unidad", sUnidadLista } });
 			if(tblLista.Rows.Count!=0)
             {

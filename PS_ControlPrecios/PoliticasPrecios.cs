@@ -191,34 +191,31 @@ namespace PS_ControlPrecios
             JaldaRex.Conexiones.Conexion(CadenaDeConexion);
             if (CodigoDeImpuesto1 >= 0)
             {
-                DataTable dtbArticulos = new DataTable();
-                dtbArticulos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT POR_IMP,GRAVA_IMP FROM tblImpuestos WHERE COD_IMP=" + CodigoDeImpuesto1 + ";");
-                if (dtbArticulos.Rows.Count != 0)
+                DataTable dtbImpuestos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT POR_IMP,GRAVA_IMP FROM tblImpuestos WHERE COD_IMP=" + CodigoDeImpuesto1 + ";");
+                if (dtbImpuestos.Rows.Count != 0)
                 {
-                    cPorcentajeImpuesto1 = Convert.ToDecimal(dtbArticulos.Rows[0]["POR_IMP"].ToString());
-                    if (Convert.ToByte(dtbArticulos.Rows[0]["GRAVA_IMP"].ToString()) == 1)
+                    cPorcentajeImpuesto1 = Convert.ToDecimal(dtbImpuestos.Rows[0]["POR_IMP"].ToString());
+                    if (Convert.ToByte(dtbImpuestos.Rows[0]["GRAVA_IMP"].ToString()) == 1)
                         bElImpuestoEsGravable = true;
                     else
                         bElImpuestoEsGravable = false;
                 }
-                dtbArticulos.Clear();
-                dtbArticulos.Dispose();
+                dtbImpuestos.Clear();
+                dtbImpuestos.Dispose();
             }
 
             if (CodigoDeImpuesto2 >= 0)
             {
-                DataTable dtbArticulos = new DataTable();
-                dtbArticulos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP=" + CodigoDeImpuesto2 + ";");
-                if (dtbArticulos.Rows.Count != 0)
+                DataTable dtbImpuestos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP=" + CodigoDeImpuesto2 + ";");
+                if (dtbImpuestos.Rows.Count != 0)
                 {
-                    cPorcentajeImpuesto2 = Convert.ToDecimal(dtbArticulos.Rows[0]["POR_IMP"].ToString());
+                    cPorcentajeImpuesto2 = Convert.ToDecimal(dtbImpuestos.Rows[0]["POR_IMP"].ToString());
                 }
-                dtbArticulos.Clear();
-                dtbArticulos.Dispose();
+                dtbImpuestos.Clear();
+                dtbImpuestos.Dispose();
             }
 
-            DataTable dtbParametros = new DataTable();
-            dtbParametros = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRECIO_BASE,PRECIO_DECIMAL,PRECIO_TRUNCAR FROM tblParametrosGenerales;");
+            DataTable dtbParametros = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT PRECIO_BASE,PRECIO_DECIMAL,PRECIO_TRUNCAR FROM tblParametrosGenerales;");
             if (dtbParametros.Rows.Count != 0)
             {
                 cBaseParaCalcularPrecio = Convert.ToByte(dtbParametros.Rows[0]["PRECIO_BASE"].ToString());
@@ -594,8 +591,7 @@ namespace PS_ControlPrecios
             if (PrecioNuevo < PrecioActual)
             {
                 JaldaRex.Conexiones.Conexion(CadenaDeConexion);
-                DataTable dtbUsuario = new DataTable();
-                dtbUsuario = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT MAX_DES FROM tblUsuarios WHERE COD_USU='" + MySqlHelper.EscapeString(CodigoDeUsuario ?? "") + "';");
+                DataTable dtbUsuario = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT MAX_DES FROM tblUsuarios WHERE COD_USU='" + MySqlHelper.EscapeString(CodigoDeUsuario ?? "") + "';");
                 if (dtbUsuario.Rows.Count != 0)
                 {
                     decimal cPorcentajeMaximoPermitido = 0;
@@ -625,8 +621,7 @@ namespace PS_ControlPrecios
         }
         private void CostoDelArticulo(string CadenaDeConexion, string CodigoDeArticulo, string Unidad, int Moneda)
         {
-            DataTable dtbDatos = new DataTable();
-            dtbDatos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COS_UCO FROM tblUndCosPreArt WHERE (COD1_ART='"+MySqlHelper.EscapeString(CodigoDeArticulo ?? "")+"' AND COD_UND='"+MySqlHelper.EscapeString(Unidad ?? "")+"');");
+            DataTable dtbDatos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT COS_UCO FROM tblUndCosPreArt WHERE (COD1_ART='"+MySqlHelper.EscapeString(CodigoDeArticulo ?? "")+"' AND COD_UND='"+MySqlHelper.EscapeString(Unidad ?? "")+"');");
             if (dtbDatos.Rows.Count != 0)
             {
                 cCostoArticulo = Convert.ToDecimal(dtbDatos.Rows[0]["COS_UCO"].ToString() );

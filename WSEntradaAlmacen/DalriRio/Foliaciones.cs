@@ -141,10 +141,8 @@ namespace DalriRio
                         bool Incrementar, 
                         string CodigoDeConcepto)
         {
-            var FolioDeConcepto = "";
-            FolioDeConcepto = DevuelveFolioConcepto(CadenaDeConexion, TipoDeFoliacion, Incrementar,
+            return DevuelveFolioConcepto(CadenaDeConexion, TipoDeFoliacion, Incrementar,
                                                         CodigoDeConcepto, 1, false);
-            return FolioDeConcepto;
         }
 
         public string DevuelveFolioConcepto(
@@ -450,7 +448,7 @@ namespace DalriRio
             ParteNumerica = Folio.Substring(PosicionNumeros);
             NumeroFolio = long.Parse(ParteNumerica);
             NumeroFolio = NumeroFolio + Incremento;
-            FolioEspacios = FolioEspacios.PadLeft(LongitudFolio, Convert.ToChar("0"));
+            FolioEspacios = FolioEspacios.PadLeft(LongitudFolio, '0');
             ParteNumerica = NumeroFolio.ToString(FolioEspacios);
 
             return ParteNoNumerica + ParteNumerica;
@@ -467,7 +465,7 @@ namespace DalriRio
             
             while (i > 0)
             {
-                Diferencia = Convert.ToChar(Folio.Substring(i - 1, 1)) - 48;
+                Diferencia = Folio[i - 1] - '0';
                 if (Diferencia < 0 || Diferencia > 9) break;
                 PosicionNumeros = i - 1;
                 i--;
