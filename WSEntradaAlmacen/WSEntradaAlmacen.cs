@@ -90,8 +90,8 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
     public String ConsultaArticulo(string Json)
     {
         clsBaseDatos clsBD = new clsBaseDatos();
-        clsClases.clsDatosConsutlaArticulo ObjConsulta = new clsClases.clsDatosConsutlaArticulo();
-        string sJSONcslVerifica = "";
+        clsClases.clsDatosConsultaArticulo ObjConsulta = new clsClases.clsDatosConsultaArticulo();
+        string sJSONclsVerifica = "";
         string nuevoCodigoArticulo = "";
         string CodigoArticulo = "";
         string CodigoBarras = "";
@@ -100,18 +100,18 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         int iCodError = 0;
 
         DataTable dtbl = new DataTable();
-        DataTable dtbl2 = new DataTable();
+        DataTable dtblCodigoBarras = new DataTable();
         try
         {
-            ObjConsulta = JsonConvert.DeserializeObject<clsClases.clsDatosConsutlaArticulo>(Json);
+            ObjConsulta = JsonConvert.DeserializeObject<clsClases.clsDatosConsultaArticulo>(Json);
             CodigoBarras = ObjConsulta.cod_art;
             CodigoArticulo = CodigoBarras;
             nuevoCodigoArticulo = CodigoArticulo;
 
-            dtbl2 = clsBD.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = '"+TextoSql(CodigoBarras)+"'");
-            if (dtbl2.Rows.Count > 0)
+            dtblCodigoBarras = clsBD.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = '"+TextoSql(CodigoBarras)+"'");
+            if (dtblCodigoBarras.Rows.Count > 0)
             {
-                nuevoCodigoArticulo = dtbl2.Rows[0]["COD1_ART"].ToString();
+                nuevoCodigoArticulo = dtblCodigoBarras.Rows[0]["COD1_ART"].ToString();
                 dtbl = clsBD.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + TextoSql(nuevoCodigoArticulo) + "'");
             }
             else
@@ -150,23 +150,23 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                     foreach (DataRow dr in dtbl.Rows)
                     {
                         // Llena el objeto Articulo
-                        DataTable dtbl3 = clsBD.datatableBD("SELECT * FROM tblUndCosPreArt WHERE  COD1_ART = '" + TextoSql(nuevoCodigoArticulo) + "' AND EQV_UND = 1;");
-                        costo = Convert.ToDecimal(dtbl3.Rows[0]["COS_REP"].ToString());
+                        DataTable dtblUnidadBase = clsBD.datatableBD("SELECT * FROM tblUndCosPreArt WHERE  COD1_ART = '" + TextoSql(nuevoCodigoArticulo) + "' AND EQV_UND = 1;");
+                        costo = Convert.ToDecimal(dtblUnidadBase.Rows[0]["COS_REP"].ToString());
                         if (costo == 0)
                         {
-                            costo = Convert.ToDecimal(dtbl3.Rows[0]["COS_UCO"].ToString());
+                            costo = Convert.ToDecimal(dtblUnidadBase.Rows[0]["COS_UCO"].ToString());
                             if (costo == 0)
                             {
-                                costo = Convert.ToDecimal(dtbl3.Rows[0]["COS_PRO"].ToString());
+                                costo = Convert.ToDecimal(dtblUnidadBase.Rows[0]["COS_PRO"].ToString());
                             }
                         }
 
-                        clsArticuloObj.unidad = dtbl3.Rows[0]["COD_UND"].ToString();
+                        clsArticuloObj.unidad = dtblUnidadBase.Rows[0]["COD_UND"].ToString();
                         clsArticuloObj.cantidad = dr["EXI_ACT"].ToString();
                         clsArticuloObj.cod_art = dr["COD1_ART"].ToString();
                         clsArticuloObj.desc = dr["DES1_ART"].ToString();
                         clsArticuloObj.costo = costo.ToString("N");
-                        clsArticuloObj.pre_uni = (Convert.ToDecimal(dtbl3.Rows[0]["PRE_IVA"].ToString())).ToString("N");
+                        clsArticuloObj.pre_uni = (Convert.ToDecimal(dtblUnidadBase.Rows[0]["PRE_IVA"].ToString())).ToString("N");
                     }
 
                 }
@@ -188,11 +188,11 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             clsVerificaObj.Articulo = clsArticuloObj;
 
             // serializa objeto de respuesta
-            sJSONcslVerifica = JsonConvert.SerializeObject(clsVerificaObj, Formatting.None);
+            sJSONclsVerifica = JsonConvert.SerializeObject(clsVerificaObj, Formatting.None);
         }
 
         // Regresa json de respuesta
-        return sJSONcslVerifica;
+        return sJSONclsVerifica;
     }
 
 
@@ -207,7 +207,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         clsBaseDatos clsBD = new clsBaseDatos();
 
         // Asigna regreso json
-        String sJSONcslVerifica = "";
+        String sJSONclsVerifica = "";
         String sPasswordEncode = "";
         int iCodError = 0;
         string sMenError = "";
@@ -279,7 +279,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         }
         finally
         {
-            clsClases.clsVerificausaurio clsVerificaObj = new clsClases.clsVerificausaurio();
+            clsClases.clsVerificaUsuario clsVerificaObj = new clsClases.clsVerificaUsuario();
             // Llena el objeto 
             clsVerificaObj.Estatus = iCodError;
             clsVerificaObj.Mensaje = sMenError;
@@ -296,11 +296,11 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                 clsVerificaObj.Usuario = clsDatosUsuario;
             }
             // serializa objeto de respuesta
-            sJSONcslVerifica = JsonConvert.SerializeObject(clsVerificaObj, Formatting.None);
+            sJSONclsVerifica = JsonConvert.SerializeObject(clsVerificaObj, Formatting.None);
         }
 
         // Regresa json de respuesta
-        return sJSONcslVerifica;
+        return sJSONclsVerifica;
     }
 
     //Metodo para codificar en Base64
@@ -501,16 +501,16 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         clsBaseDatos clsBD = new clsBaseDatos();
         clsClases.clsEntradaAlmacen clsEntr = new clsClases.clsEntradaAlmacen();
         // Asigna regreso json
-        String sJSONcslVerifica = "";
+        String sJSONclsVerifica = "";
         string sMenError = "";
         int iCodError = 0;
         Boolean Inserta = false;
         String consulta = "";
 
         //Consulta variables
-        String Entrda_Fecha = DateTime.Now.ToString("yyyyMMdd");
-        String Entrda_Fechareg = DateTime.Now.ToString("yyyyMMdd");
-        String Entrda_Hora = DateTime.Now.ToString("HH:mm:ss");
+        String Entrada_Fecha = DateTime.Now.ToString("yyyyMMdd");
+        String Entrada_Fechareg = DateTime.Now.ToString("yyyyMMdd");
+        String Entrada_Hora = DateTime.Now.ToString("HH:mm:ss");
         //Variables de cabecera
         String ref_mov = "";
         String alm_ref = "";
@@ -520,7 +520,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         String sFolioGeneral = "";
         int nummov = 0;
         int numren = 0;
-        int falta = 0;
+        int intentosFallidos = 0;
         //variables de renglones
         int EnteroUND = 1;
         Decimal nTC = 1;
@@ -551,7 +551,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         // Cada 20 intentos fallidos avanza el folio; tras avanzarlo dos veces sin guardar, deja de intentar
         while (iRegFolio == 0 && iFoliosAvanzados < 2)
         {
-            if (falta <= 20)
+            if (intentosFallidos <= 20)
             {
                 sFolioConceptoGenerar = objFoliacion.DevuelveFolioConcepto(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, false, "EALM", 1);
                 sFolioGeneral = objFoliacion.DevuelveFolioGeneral(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, false, "EALM");
@@ -559,14 +559,14 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             {
                 sFolioConceptoGenerar = objFoliacion.DevuelveFolioConcepto(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM", 1);
                 sFolioGeneral = objFoliacion.DevuelveFolioGeneral(clsBaseDatos.cxnBD, Foliaciones.TipoDeFoliacion.Concepto, true, "EALM");
-                falta = 0;
+                intentosFallidos = 0;
                 iFoliosAvanzados++;
             }
             Inserta = clsBD.ejecuta("INSERT INTO tblGralAlmacen(" +
                 "REF_MOV, FOL_GRL, COD_ALM, CON_CEP, COD_CON, CON_GRL, FEC_MOV, FEC_REG, HORA_MOV, COD_MON, TIP_CAM, NUM_REN, SUM_CAN, COS_TOT, COD_STS," +
                 "ALM_REF, REF_ADI, REF_TRA, COD_USU, USU_AUT, SUC_REF, CONTAB, ENVIADO " +
                 ") VALUES ('" + sFolioConceptoGenerar + "', '" + sFolioGeneral + "', '" + TextoSql(clsEntr.cod_alm) + "', '" + "EALM" + "', '" + "EALM" + "', '" + "EALM" +
-                "', '" + Entrda_Fecha + "', '" + Entrda_Fechareg + "', '" + Entrda_Hora + "', " + 1 + ", " + nTC + ", " + numren + ", " + nTotCan +
+                "', '" + Entrada_Fecha + "', '" + Entrada_Fechareg + "', '" + Entrada_Hora + "', " + 1 + ", " + nTC + ", " + numren + ", " + nTotCan +
                 ", " + nTotCos + ", " + 1 + ", '" + ref_mov + "', '" + ref_adi + "', '" + ref_tra + "', '" + TextoSql(clsEntr.cod_usu)  + "', '" +
                 "" + "', '" + "" + "', 0, 0" + ")");
 
@@ -590,7 +590,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             else
             {
                 sMenError = "No se pudo guardar.";
-                falta ++;
+                intentosFallidos ++;
             }
         }
 
@@ -607,7 +607,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                     "'" + fec_cad + "',  '" + TextoSql(clsEntr.cod_usu) + "', " + EnteroUND + ", " + nummov + ", '" + sFolioGeneral + "', '')");
 
                 Inserta = clsBD.ejecuta("INSERT INTO tblCostos (     REF_MOV,           FEC_MOV,             COD1_ART,                       CAN_ART,                 COS_UNI,          SAL_ART,         EXI_ART,       TIP_MOV,  TIP_CAM, COD_MON,    COD_ALM,               COD_UND,                EQV_UND,    NUM_LOT,  FEC_CAD,      NUM_PEDIM, FEC_PEDIM) " +
-                "VALUES ('" + sFolioConceptoGenerar + "', '" + Entrda_Fecha + "', '" + TextoSql(itemRenglon.cod_art) + "', '" + TextoSql(itemRenglon.cantidad) + "', '" + TextoSql(Convert.ToString(itemRenglon.costo)) + "',   0, '" + TextoSql(itemRenglon.cantidad) + "', 'EALM',     1,        1, '" + TextoSql(clsEntr.cod_alm) + "',  '" + TextoSql(itemRenglon.unidad) + "', " + equi + ", '',  '" + fec_cad + "',  '',  '" + fec_cad + "');") && Inserta;
+                "VALUES ('" + sFolioConceptoGenerar + "', '" + Entrada_Fecha + "', '" + TextoSql(itemRenglon.cod_art) + "', '" + TextoSql(itemRenglon.cantidad) + "', '" + TextoSql(Convert.ToString(itemRenglon.costo)) + "',   0, '" + TextoSql(itemRenglon.cantidad) + "', 'EALM',     1,        1, '" + TextoSql(clsEntr.cod_alm) + "',  '" + TextoSql(itemRenglon.unidad) + "', " + equi + ", '',  '" + fec_cad + "',  '',  '" + fec_cad + "');") && Inserta;
                 if (Inserta == false)
                 {
                     iCodError = 1;
@@ -616,29 +616,29 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                 DataTable dtblUltimoCosto = clsBD.datatableBD("SELECT * FROM tblCostos WHERE COD1_ART='" + TextoSql(itemRenglon.cod_art) + "' AND TIP_MOV = 'EALM' AND EXI_ART > 0;");
                 decimal exis = 0;
                 decimal total = 0;
-                decimal costoug = 0;
+                decimal costoPromedio = 0;
                 foreach (DataRow drc in dtblUltimoCosto.Rows)
                 {
                     exis = exis + Convert.ToDecimal(drc["EXI_ART"].ToString());
                     total = total + Convert.ToDecimal(drc["EXI_ART"].ToString()) / Convert.ToDecimal(drc["EQV_UND"].ToString()) * Convert.ToDecimal(drc["COS_UNI"].ToString());
                 }
-                costoug = exis != 0 ? total / exis : itemRenglon.costo;
-                String mqry = "SELECT COUNT(*) FROM tblpromedios WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND FEC_PROM='" + Entrda_Fecha + "'";
+                costoPromedio = exis != 0 ? total / exis : itemRenglon.costo;
+                String mqry = "SELECT COUNT(*) FROM tblpromedios WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND FEC_PROM='" + Entrada_Fecha + "'";
                 if (clsBD.stringValor(mqry) == "0")
                 {
-                    mqry = "INSERT INTO tblpromedios (COD1_ART, FEC_PROM, COS_PROM) VALUES ('" + TextoSql(itemRenglon.cod_art) + "', '" + Entrda_Fecha + "', " + costoug + ");";
+                    mqry = "INSERT INTO tblpromedios (COD1_ART, FEC_PROM, COS_PROM) VALUES ('" + TextoSql(itemRenglon.cod_art) + "', '" + Entrada_Fecha + "', " + costoPromedio + ");";
 
                 }
                 else
                 {
-                    mqry = "UPDATE tblpromedios SET COS_PROM = " + costoug + " WHERE COD1_ART='" + TextoSql(itemRenglon.cod_art) + "' AND FEC_PROM = '" + Entrda_Fecha + "';";
+                    mqry = "UPDATE tblpromedios SET COS_PROM = " + costoPromedio + " WHERE COD1_ART='" + TextoSql(itemRenglon.cod_art) + "' AND FEC_PROM = '" + Entrada_Fecha + "';";
 
                 }
                 clsBD.ejecuta(mqry);
-                String mqry1 = "UPDATE tblCatArticulos Set EXI_ACT = EXI_ACT + '" + TextoSql(itemRenglon.cantidad) + "' WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "'";
-                String mqry2 = "UPDATE tblExiPorAlmacen Set EXI_ALM = EXI_ALM + '" + TextoSql(itemRenglon.cantidad) + "' WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND COD_ALM = '" + TextoSql(clsEntr.cod_alm) + "'";
-                clsBD.ejecuta(mqry1);
-                clsBD.ejecuta(mqry2);
+                String mqryExistencia = "UPDATE tblCatArticulos Set EXI_ACT = EXI_ACT + '" + TextoSql(itemRenglon.cantidad) + "' WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "'";
+                String mqryExistenciaAlmacen = "UPDATE tblExiPorAlmacen Set EXI_ALM = EXI_ALM + '" + TextoSql(itemRenglon.cantidad) + "' WHERE COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND COD_ALM = '" + TextoSql(clsEntr.cod_alm) + "'";
+                clsBD.ejecuta(mqryExistencia);
+                clsBD.ejecuta(mqryExistenciaAlmacen);
                 numren++;
 
                 nTotCan = nTotCan + Convert.ToDecimal("0" + itemRenglon.cantidad);
@@ -693,7 +693,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                                               bImpuesto1Gravable, bImpuesto1Integrado, bImpuesto2Integrado, iCodImpuesto1, iCodImpuesto2);
 
                 consulta = "UPDATE tblUndCosPreArt SET PRE_UND= " + cPrecioSinImpuesto + ", PRE_IVA = " + itemRenglon.pre_uni + ", COS_UCO = '" + TextoSql(Convert.ToString(itemRenglon.costo)) +
-                            "', COS_PRO = " + costoug +
+                            "', COS_PRO = " + costoPromedio +
                         " WHERE  COD1_ART = '" + TextoSql(itemRenglon.cod_art) + "' AND COD_UND = '" + TextoSql(itemRenglon.unidad) + "';";
                 clsBD.ejecuta(consulta);
                 consulta = "UPDATE tblPrecios SET PRE_ART=" + cPrecioSinImpuesto + ", PRE_IVA=" + itemRenglon.pre_uni + " WHERE  COD1_ART = '" +
@@ -712,15 +712,15 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             sMenError = sFolioConceptoGenerar;
         }
         // Llena el objeto JSON de respuesta
-        clsClases.clsLista objListacslVerifica = new clsClases.clsLista();
-        objListacslVerifica.Estatus = iCodError;
-        objListacslVerifica.Mensaje = sMenError;
+        clsClases.clsLista objListaclsVerifica = new clsClases.clsLista();
+        objListaclsVerifica.Estatus = iCodError;
+        objListaclsVerifica.Mensaje = sMenError;
 
         // serializa objeto de respuesta
-        sJSONcslVerifica = JsonConvert.SerializeObject(objListacslVerifica, Formatting.None);
+        sJSONclsVerifica = JsonConvert.SerializeObject(objListaclsVerifica, Formatting.None);
 
         // Regresa json de respuesta
-        return sJSONcslVerifica;
+        return sJSONclsVerifica;
     }
 
     private bool CalculaPrecios_Impuestos(
@@ -791,7 +791,6 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         if (CodigoDeImpuesto1 < 0)
         {
             clsArticuloLocal.DefinicionArticulo("", ref CodigoDelArticulo);
-            string temase = clsArticuloLocal.CodigoPrincipalArticulo;
                 bImpuesto1Gravable = clsArticuloLocal.Impuesto1Gravable;
             cImpuesto1EnPorcentaje = clsArticuloLocal.PorcentajeImpuesto1;
             cImpuesto2EnPorcentaje = clsArticuloLocal.PorcentajeImpuesto2;
@@ -803,7 +802,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             foreach (DataRow drImpuestos in dtTableConsultasRecalculo.Rows)
             {
                 cImpuesto1EnPorcentaje = Convert.ToDecimal(drImpuestos["POR_IMP"].ToString());
-                bImpuesto1Gravable = Convert.ToDecimal(drImpuestos["GRAVA_IMP"].ToString()) == 1 ? true : false;
+                bImpuesto1Gravable = Convert.ToDecimal(drImpuestos["GRAVA_IMP"].ToString()) == 1;
             }
         }
 
@@ -821,7 +820,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         {
             cPrecioBase = Convert.ToByte(drParametros["PRECIO_BASE"].ToString());
             cPrecioDecimales = Convert.ToByte(drParametros["PRECIO_DECIMAL"].ToString());
-            bTruncarPrecio = Convert.ToInt16(drParametros["PRECIO_TRUNCAR"].ToString()) == 1 ? true : false;
+            bTruncarPrecio = Convert.ToInt16(drParametros["PRECIO_TRUNCAR"].ToString()) == 1;
         }
 
         cPrecioSinImpuesto = PrecioActualSinImpuesto;

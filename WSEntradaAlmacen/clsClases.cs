@@ -28,13 +28,13 @@ public class clsClases
         public string pre_uni { get; set; }
     }
 
-    public class clsDatosConsutlaArticulo
+    public class clsDatosConsultaArticulo
     {
         public string cod_art { get; set; }
         public string cod_alm { get; set; }
     }
 
-    public class clsVerificausaurio
+    public class clsVerificaUsuario
     {
         public int Estatus { get; set; }
         public string Mensaje { get; set; }
