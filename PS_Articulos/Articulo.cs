@@ -268,7 +268,7 @@ namespace PS_Articulos
 
 		public bool DefinicionArticulo(string CadenaDeConexion, ref string CodigoDeArticulo)
 		{
-			bool functionReturnValue = false;
+			bool bArticuloEncontrado = false;
 			ValidacionArticulo varArtVal = new ValidacionArticulo();
 			sCodigoArtic = varArtVal.CodigoPrincipalDelArticulo(CadenaDeConexion, CodigoDeArticulo);
 			bEsTiempoAire = varArtVal.ValidarArticulo(CadenaDeConexion, CodigoDeArticulo, PS_Articulos.ValidacionArticulo.PSValidacionDeArticulo.EsTiempoAire);
@@ -309,7 +309,7 @@ namespace PS_Articulos
 				{
 					bArtCaduca = false;
 				}
-				functionReturnValue = true;
+				bArticuloEncontrado = true;
 			}
 			else
 			{
@@ -388,7 +388,7 @@ namespace PS_Articulos
 			}
 			TABLA.Clear();
 			TABLA.Dispose();
-			return functionReturnValue;
+			return bArticuloEncontrado;
 		}
 	}
 

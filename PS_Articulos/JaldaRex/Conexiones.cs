@@ -180,8 +180,7 @@ namespace JaldaRex
                 }
                 else
                 {
-                    DbCommand cmd = null;
-                    cmd = sTipo == "MySQL" ? conexionMySQL.CreateCommand() : conexionMSSQL.CreateCommand();
+                    DbCommand cmd = sTipo == "MySQL" ? conexionMySQL.CreateCommand() : conexionMSSQL.CreateCommand();
                     cmd.CommandText = cadena;
 
                     try
@@ -216,15 +215,13 @@ namespace JaldaRex
             }
             else
             {
-                DbProviderFactory factory3 = DbProviderFactories.GetFactory(sTipo == "MySQL" ? "System.Data.Odbc" : "System.Data.SqlClient");
-                DbCommand comando2 = null;       
+                DbProviderFactory factory = DbProviderFactories.GetFactory(sTipo == "MySQL" ? "System.Data.Odbc" : "System.Data.SqlClient");
+                DbCommand comando = factory.CreateCommand();
+                comando.CommandText = sentencia;
+                comando.Connection = sTipo == "MySQL" ? conexionMySQL : conexionMSSQL;
 
-                comando2 = factory3.CreateCommand();
-                comando2.CommandText = sentencia;
-                comando2.Connection = sTipo == "MySQL" ? conexionMySQL : conexionMSSQL;
-
-                DbDataAdapter ada = factory3.CreateDataAdapter();
-                ada.SelectCommand = comando2;
+                DbDataAdapter ada = factory.CreateDataAdapter();
+                ada.SelectCommand = comando;
 
                 dt = new DataTable();
                 ada.Fill(dt);
@@ -375,7 +372,6 @@ namespace JaldaRex
 
             try
             {
-                DataTable dtDatos = new DataTable();
                 using (MySqlConnection conn = new MySqlConnection(cxnMySQL.ConnectionString))
                 {
                     if (conn.State == ConnectionState.Closed)

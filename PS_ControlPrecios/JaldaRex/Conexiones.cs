@@ -431,8 +431,6 @@ namespace JaldaRex
             bool Resultado = false;
             try
             {
-                DataTable dt = new DataTable();
-
                 using (MySqlConnection con = new MySqlConnection(cxnMySQL.ConnectionString))
                 {
                     if (con.State == System.Data.ConnectionState.Closed)

@@ -374,8 +374,8 @@ namespace JaldaRex
             {
                 var sCadenaEnSQLClient = "";
                 var sServidor = "";
-                var sMascara = "";
-                var sMiseguridad = "";
+                var sUsuario = "";
+                var sCatalogo = "";
                 var sUsuarioClave = "";
                 if (!sCadenaDeConexion.StartsWith("Server="))
                 {
@@ -384,18 +384,18 @@ namespace JaldaRex
                     {
                         // es SQL Server
                         sServidor = sSubcadenas[0].Substring(13, sSubcadenas[0].Length - 13);
-                        sMiseguridad = sSubcadenas[4].Substring(1);
-                        sMascara = sSubcadenas[3].Substring(1);
+                        sCatalogo = sSubcadenas[4].Substring(1);
+                        sUsuario = sSubcadenas[3].Substring(1);
                         var sUsuarioClaveTemporal = sSubcadenas[1];
                         var sUsuarioClaveTemporales = sUsuarioClaveTemporal.Split('=');
                         sUsuarioClave = sSubcadenas[1].Substring(sUsuarioClaveTemporales[0].Length + 1);
-                        sCadenaEnSQLClient = "Server=" + sServidor + ";" + sMiseguridad + ";Persist Security Info=False;" + sMascara + ";Password=" +
+                        sCadenaEnSQLClient = "Server=" + sServidor + ";" + sCatalogo + ";Persist Security Info=False;" + sUsuario + ";Password=" +
                            sUsuarioClave + ";";
                     }
                     else
                     {
                         {
-                            sCadenaEnSQLClient = "Server=" + sServidor + ";" + sMiseguridad + ";Trusted_Connection=Yes;";
+                            sCadenaEnSQLClient = "Server=" + sServidor + ";" + sCatalogo + ";Trusted_Connection=Yes;";
                         }
                     }
                 }
