@@ -1440,7 +1440,7 @@ namespace PS_ControlPrecios
             dPrecioOriginalSinImpuesto = 0;
             decimal dPrecioOriginalConImpuesto;
             dPrecioOriginalConImpuesto = 0;
-            double cFechaDeCliente = new double();
+            double cFechaDeCliente = 0;
 
             dPrecioOriginalSinImpuesto = cPrecioSinImpuesto;
             dPrecioOriginalConImpuesto = cPrecioConImpuesto;
@@ -1816,7 +1816,7 @@ namespace PS_ControlPrecios
         {
             string sRegresaResultado = "";
             System.DateTime xFecha;
-            double nFecha = new double();
+            double nFecha = 0;
 
 			DelfinDll.EvalInitLex(ref sFormu);
 			char iFin = Convert.ToChar(13);

@@ -140,7 +140,6 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             clsVerificaObj.Estatus = iCodError;
             clsVerificaObj.Mensaje = sMenError;
             clsClases.clsArticulo clsArticuloObj = new clsClases.clsArticulo();
-            DevuelvePrecios devuelvePrecios = new DevuelvePrecios();
 
             if (dtbl.Rows.Count > 0)
             {
@@ -383,7 +382,6 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         clsBaseDatos clsBD = new clsBaseDatos();
         DataTable Dtbl = new DataTable();
         // Asigna variables JSON
-        clsClases.clsLista objLista = new clsClases.clsLista();
         string sJSONClsLista = ""; // iniializar para la clase clsLista
         string sMenError = "";
         int iCodError = 0;
@@ -448,7 +446,6 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         clsBaseDatos clsBD = new clsBaseDatos();
         DataTable Dtbl = new DataTable();
         // Asigna variables JSON
-        clsClases.clsLista objLista = new clsClases.clsLista();
         string sJSONClsLista = ""; // iniializar para la clase clsLista
         string sMenError = "";
         int iCodError = 0;
@@ -642,7 +639,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                 numren++;
 
                 nTotCan = nTotCan + Convert.ToDecimal("0" + itemRenglon.cantidad);
-                nTotCos = nTotCos + Convert.ToDecimal(itemRenglon.costo) * Convert.ToDecimal("0" + itemRenglon.cantidad);
+                nTotCos = nTotCos + itemRenglon.costo * Convert.ToDecimal("0" + itemRenglon.cantidad);
 
                 //Actualizar artículos
                 String consTasa;
@@ -831,7 +828,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         //
         if (cPrecioBase == 0)
         {
-            cPrecioSinImpuesto = bTruncarPrecio ? TruncarImporte(cPrecioSinImpuesto, cPrecioDecimales) : Math.Round(cPrecioSinImpuesto, Convert.ToInt16(cPrecioDecimales));
+            cPrecioSinImpuesto = bTruncarPrecio ? TruncarImporte(cPrecioSinImpuesto, cPrecioDecimales) : Math.Round(cPrecioSinImpuesto, cPrecioDecimales);
             if (cImpuestoPorImporte > 0)
             {
                 cPrecioRegreso = cPrecioSinImpuesto - cImpuestoPorImporte;
@@ -865,7 +862,7 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
             }
         }
 
-        cPrecioConImpuesto = bTruncarPrecio ? TruncarImporte(cPrecioConImpuesto, cPrecioDecimales) : Math.Round(cPrecioConImpuesto, Convert.ToInt16(cPrecioDecimales));
+        cPrecioConImpuesto = bTruncarPrecio ? TruncarImporte(cPrecioConImpuesto, cPrecioDecimales) : Math.Round(cPrecioConImpuesto, cPrecioDecimales);
 
     }
 
