@@ -212,10 +212,10 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
         string sMenError = "";
         bool isLogin = false;
         DataTable dtbl = new DataTable();
-        String cQryArticulos = "SELECT * FROM tblusuarios WHERE COD_USU ='" + TextoSql(usuario) + "'";
+        String cQryUsuarios = "SELECT * FROM tblusuarios WHERE COD_USU ='" + TextoSql(usuario) + "'";
         try
         {
-            dtbl = clsBD.datatableBD(cQryArticulos);
+            dtbl = clsBD.datatableBD(cQryUsuarios);
 
             if (dtbl.Rows.Count == 0)
             {
@@ -243,9 +243,9 @@ public class WSEntradaAlmacen : IWSEntradaAlmacen
                     }
                     else
                     {
-                        cQryArticulos = " SELECT COUNT(*) FROM tblMenusPV WHERE COD_USUARIO = '" +
+                        cQryUsuarios = " SELECT COUNT(*) FROM tblMenusPV WHERE COD_USUARIO = '" +
                                     TextoSql(usuario) + "' AND ORDEN_MENU = 61 AND NOMBRE_OPCION = 'mnuAlmES'";
-                        string extra = clsBD.stringValor(cQryArticulos);
+                        string extra = clsBD.stringValor(cQryUsuarios);
                         if (extra.Length > 0 && extra!="0")
                         {
                             iCodError = 0;
