@@ -1064,7 +1064,7 @@ namespace PS_ControlPrecios
                                 cCantidadVolumen = Convert.ToDecimal(tblPreVol.Rows[0]["CAN_VOL"].ToString());
                                 for (int i = 0; i < tblPreVol.Rows.Count; i++)
                                 {
-                                    if ((CantidadDeArticulo >= Convert.ToDecimal(tblPreVol.Rows[i]["CAN_VOL"].ToString())) && (cPrecioVolumenConImpuesto > Convert.ToDecimal(tblPreVol.Rows[i]["PRE_ART"].ToString()) * cTipoDeCambioArticulo))
+                                    if ((CantidadDeArticulo >= Convert.ToDecimal(tblPreVol.Rows[i]["CAN_VOL"].ToString())) && (cPrecioVolumen > Convert.ToDecimal(tblPreVol.Rows[i]["PRE_ART"].ToString()) * cTipoDeCambioArticulo))
                                     {
                                         cPrecioVolumen = Convert.ToDecimal(tblPreVol.Rows[i]["PRE_ART"].ToString()) *
                                         cTipoDeCambioArticulo;
@@ -1471,10 +1471,11 @@ namespace PS_ControlPrecios
                                  }
                                  else
                                  {
-                                     cPrecioSinImpuesto = cPrecioConImpuesto / (1 + (cPorcentajeImpuesto1 / 100));
+                                     cPrecioSinImpuesto = cPrecioSinImpuesto / (1 + (cPorcentajeImpuesto1 / 100));
                                      cPrecioSinImpuesto = cPrecioSinImpuesto / (1 + (cPorcentajeImpuesto2 / 100));
                                  }
                              }
+                             cPrecioSinImpuesto = cPrecioSinImpuesto + cImpuestoPorImporte;
                          }
                          else
                          {
@@ -1745,6 +1746,11 @@ namespace PS_ControlPrecios
 							    // y almacenar el ID de la oferta
 							    sCodigoOferta = sCadenaOfertaAEvaluar;
 						    }
+					    }
+					    else if (sCodigoDeErrorOferta != "")
+					    {
+						    // la fórmula de la oferta no se pudo evaluar
+						    bValidacionDelCliente = false;
 					    }
 					}
 				}

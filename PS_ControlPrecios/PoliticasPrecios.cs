@@ -611,7 +611,10 @@ namespace PS_ControlPrecios
                     }
                 }
                 else
+                {
+                    sMensajeDevuelto = "No se encontró el usuario o la contraseña es incorrecta";
                     bResultado = false;
+                }
 
                 dtbUsuario.Clear();
                 dtbUsuario.Dispose();
@@ -625,6 +628,10 @@ namespace PS_ControlPrecios
             if (dtbDatos.Rows.Count != 0)
             {
                 cCostoArticulo = Convert.ToDecimal(dtbDatos.Rows[0]["COS_UCO"].ToString() );
+            }
+            else
+            {
+                cCostoArticulo = 0;
             }
             dtbDatos.Clear();
             dtbDatos = JaldaRex.Conexiones.DevuelveDataTable(CadenaDeConexion, "SELECT TIP_CAM FROM tblMonedas WHERE COD_MON=" + Moneda + ";");

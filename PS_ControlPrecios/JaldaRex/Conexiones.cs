@@ -133,9 +133,10 @@ namespace JaldaRex
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    sMensajeDeError = ex.Message + " --- " + sSentencia;
+                    throw;
                 }
             }
             else
@@ -321,8 +322,9 @@ namespace JaldaRex
                         resultado = registros.GetValue(0).ToString();
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    sMensajeDeError = ex.Message + " --- " + sentencia;
                     resultado = "";
                 }
                 finally
@@ -370,9 +372,10 @@ namespace JaldaRex
                     con.Dispose();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                sMensajeDeError = ex.Message + " --- " + sentencia;
+                throw;
             }
 
             return dt;
@@ -417,9 +420,9 @@ namespace JaldaRex
                     con.Dispose();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                sMensajeDeError = ex.Message + " --- " + sentencia;
             }
 
             return resultado;

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Reflection;
+using MySql.Data.MySqlClient;
 using PS_ControlPrecios;
 using Xunit;
 
@@ -77,6 +80,9 @@ namespace Pruebas
             Assert.Equal(90m, precio);
             Assert.Equal(104.4m, politicas.PrecioConImpuesto);
             Assert.Equal(7m, politicas.CostoArticulo);
+            precio = 100;
+            Assert.True(politicas.PrecioDescuentoConImpuesto(cadena, "ART1", "CAJ", ref precio, 0, 10, true));
+            Assert.Equal(0m, politicas.CostoArticulo);
 
             // Con impuesto por importe: (102 - 2) * 1.16 + 2 = 118, menos 10 % = 106.2; sin impuesto (106.2 - 2) / 1.16 + 2
             precio = 102;
@@ -111,6 +117,7 @@ namespace Pruebas
             Assert.False(politicas.PrecioModificadoConImpuesto(cadena, "CAJ", "ART1", "PZA", 10, 0, 10.44m, true, false));
             Assert.Equal("El usuario no puede otorgar descuentos", politicas.MensajeDevuelto);
             Assert.False(politicas.PrecioModificadoConImpuesto(cadena, "NADIE", "ART1", "PZA", 10, 0, 10.44m, true, false));
+            Assert.Equal("No se encontró el usuario o la contraseña es incorrecta", politicas.MensajeDevuelto);
             Assert.True(politicas.PrecioModificadoConImpuesto(cadena, "CAJ", "ART1", "PZA", 10, 0, 12.76m, true, false));
         }
 
@@ -134,6 +141,15 @@ namespace Pruebas
             Assert.Equal(5m, precios.DescuentoDelCliente);
             Assert.Equal(0, Precio("D'ANGELO", "ART1", 1, "PZA", 1, false));
             Assert.Equal(11.02m, precios.PrecioConImpuestos);
+
+            // LIC con 20 de impuesto por importe (80 * 1.16 * 1.1 + 20 = 122.08): para C1, (122.08 * 0.95 - 20) / 1.276 + 20 = 95.22
+            // sin impuesto, más que la oferta de 122.08 * 0.762 = 93.02, que se aplica
+            BaseDatos.Ejecuta("UPDATE tblUndCosPreArt SET IMPTO_IMP = 20, PRE_IVA = 122.08 WHERE COD1_ART = 'LIC';" +
+                "INSERT INTO tblOfertas (CVE_OFR, FOR_OFR, FEC_INI, FEC_FIN) VALUES ('OF2', 'PL * 0.762', CURDATE() - INTERVAL 1 DAY, CURDATE() + INTERVAL 1 DAY);" +
+                "INSERT INTO tblListaDeOfertas VALUES ('OF2', 'LIC'); INSERT INTO tblOfertasUni VALUES ('OF2', 'PZA', 0);");
+            Assert.Equal(0, Precio("C1", "LIC", 1, "PZA", 1, true));
+            Assert.Equal("OF2", DevuelvePrecios.OfertaAplicada);
+            Assert.Equal(113.1863m, precios.PrecioConImpuestos);
         }
 
         [Fact]
@@ -148,13 +164,16 @@ namespace Pruebas
         [Fact]
         public void DevuelvePrecioPorVolumen()
         {
-            BaseDatos.Ejecuta("INSERT INTO tblPrecVolum VALUES ('ART1', 'PZA', 5, 8, 9.28), ('ART1', 'PZA', 10, 7, 8.12);");
+            BaseDatos.Ejecuta("INSERT INTO tblPrecVolum VALUES ('ART1', 'PZA', 5, 8, 9.28), ('ART1', 'PZA', 10, 7, 8.12), ('ART1', 'PZA', 20, 7.5, 8.7);");
 
             Assert.Equal(0, Precio("", "ART1", 6, "PZA", 1, false));
             Assert.Equal(9.28m, precios.PrecioConImpuestos);
             Assert.Equal(5m, precios.CantidadPorVolumen);
 
             Assert.Equal(0, Precio("", "ART1", 12, "PZA", 1, false));
+            Assert.Equal(8.12m, precios.PrecioConImpuestos);
+            // El escalón de 20 es más caro que el de 10: se queda el de 10
+            Assert.Equal(0, Precio("", "ART1", 25, "PZA", 1, false));
             Assert.Equal(8.12m, precios.PrecioConImpuestos);
         }
 
@@ -167,6 +186,8 @@ namespace Pruebas
             Assert.Equal("Unidad base no definida", DevuelvePrecios.MensajeDevuelto);
             Assert.Equal(4, Precio("", "ART1", 1, "CAJ", 1, false));
             Assert.Equal("Unidad inventariable no definida", DevuelvePrecios.MensajeDevuelto);
+            OfertaDel10PorCiento("PL * * 0.9");
+            Assert.Equal(5, Precio("", "ART1", 1, "PZA", 1, true));
         }
 
         [Fact]
@@ -272,6 +293,21 @@ namespace Pruebas
         private static string Renglon(string[,] arreglo, int i)
         {
             return string.Join("|", arreglo[0, i], arreglo[7, i], arreglo[8, i], arreglo[9, i], arreglo[10, i]);
+        }
+
+        [Fact]
+        public void ConexionesRegistranLosErroresDeLasConsultas()
+        {
+            var conexiones = typeof(DevuelvePrecios).Assembly.GetType("JaldaRex.Conexiones");
+            conexiones.GetMethod("Conexion").Invoke(null, new object[] { cadena });
+
+            var error = Assert.Throws<TargetInvocationException>(() => conexiones.GetMethod("datatableBD").Invoke(null, new object[] { "SELECT * FROM tblNoExiste;" }));
+            Assert.IsType<MySqlException>(error.InnerException);
+            error = Assert.Throws<TargetInvocationException>(() => conexiones.GetMethod("DevuelveDataTable", new[] { typeof(string), typeof(string), typeof(Dictionary<string, object>) })
+                .Invoke(null, new object[] { cadena, "SELECT * FROM tblNoExiste WHERE COD1_ART=@articulo;", new Dictionary<string, object> { { "@articulo", "ART1" } } }));
+            Assert.IsType<MySqlException>(error.InnerException);
+            Assert.Equal("", conexiones.GetMethod("stringValor").Invoke(null, new object[] { "SELECT COD1_ART FROM tblTampocoExiste;" }));
+            Assert.Contains("tblTampocoExiste", (string)conexiones.GetField("sMensajeDeError").GetValue(null));
         }
 
         [Fact]
