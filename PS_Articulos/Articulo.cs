@@ -269,6 +269,7 @@ namespace PS_Articulos
 		public bool DefinicionArticulo(string CadenaDeConexion, ref string CodigoDeArticulo)
 		{
 			bool bArticuloEncontrado = false;
+			Class_Initialize();
 			ValidacionArticulo varArtVal = new ValidacionArticulo();
 			sCodigoArtic = varArtVal.CodigoPrincipalDelArticulo(CadenaDeConexion, CodigoDeArticulo);
 			bEsTiempoAire = varArtVal.ValidarArticulo(CadenaDeConexion, CodigoDeArticulo, PS_Articulos.ValidacionArticulo.PSValidacionDeArticulo.EsTiempoAire);
@@ -310,9 +311,18 @@ namespace PS_Articulos
 					bArtCaduca = false;
 				}
 				bArticuloEncontrado = true;
+				sMensajeDevuelto = "";
 			}
 			else
 			{
+				sDescripcion1 = "";
+				sDescripcion2 = "";
+				iCodImpuesto1 = 0;
+				iCodImpuesto2 = 0;
+				iCodMoneda = 0;
+				cMargenUtil = 0;
+				bGeneraPuntos = false;
+				bArtCaduca = false;
 				sMensajeDevuelto = "Artículo no encontrado: " + CodigoDeArticulo;
 			}
 			TABLA.Clear();

@@ -271,7 +271,7 @@ namespace PS_Articulos
 							sMensajeDevuelto = "El código ya está asignado a un artículo";
 					}
 				}
-			if (CodigoEsValido==false)
+			if (bContinua==false)
 				sMensajeDevuelto = "Código no válido para segmentable";
 			return CodigoEsValido;
 		}

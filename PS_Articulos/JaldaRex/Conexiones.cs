@@ -256,8 +256,9 @@ namespace JaldaRex
 
                     return valor;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    sMensajeDeError = ex.Message + " --- " + sentencia;
                     valor = "";
                     return valor;
                 }

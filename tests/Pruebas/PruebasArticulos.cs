@@ -60,6 +60,13 @@ namespace Pruebas
             string desconocido = "NOEXISTE";
             Assert.False(articulo.DefinicionArticulo(cadena, ref desconocido));
             Assert.Equal("Artículo no encontrado: NOEXISTE", articulo.MensajeDevuelto);
+            // No conserva los datos de ART1
+            Assert.Equal(new object[] { "", 0, 0m, 0, 1, 1m, 0m, false, false },
+                new object[] { articulo.Descripcion1Articulo, articulo.CodigoImpuesto1, articulo.PorcentajeImpuesto1, articulo.CodigoImpuesto2, articulo.CodigoDeMoneda,
+                    articulo.TipoDeCambio, articulo.MargenDeUtilidad, articulo.ArticuloGeneraPuntos, articulo.ArticuloConCaducidadActiva });
+
+            Assert.True(articulo.DefinicionArticulo(cadena, ref codigo));
+            Assert.Equal("", articulo.MensajeDevuelto);
         }
 
         [Fact]
@@ -226,6 +233,7 @@ namespace Pruebas
             Assert.True(validacion.ValidarCodigoParaSegmentable(cadena, "MAG1"));
             Assert.True(validacion.ValidarCodigoParaSegmentable(cadena, "NUEVO"));
             Assert.False(validacion.ValidarCodigoParaSegmentable(cadena, "ART1"));
+            Assert.Equal("El código ya está asignado a un artículo", validacion.MensajeDevuelto);
             Assert.False(validacion.ValidarCodigoParaSegmentable(cadena, "JABON"));
             Assert.Equal("Código no válido para segmentable", validacion.MensajeDevuelto);
         }
