@@ -34,7 +34,7 @@ namespace DalriRio
 
         #region "PROPIEDADES"
 
-        internal static string sMensajeDevuelto = "";
+        internal string sMensajeDevuelto = "";
 
         public string MensajeDevuelto
         {

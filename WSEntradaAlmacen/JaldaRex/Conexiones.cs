@@ -56,8 +56,9 @@ namespace JaldaRex
                 sNombreBD = conexionMySQL.Database.ToString();
                 conexionMySQL.Close();
             }
-            catch (Exception )
+            catch (Exception error)
             {
+                mensaje = error.Message + " --- " + error.InnerException;
                 conexionMySQL.Close();
             }
         }
@@ -232,8 +233,9 @@ namespace JaldaRex
                     }
                 }
 
-                catch (Exception )
+                catch (Exception error)
                 {
+                    mensaje = error.Message + " --- " + error.InnerException + " --- " + sentencia;
                     resultado = "";
                 }
                 finally { cerrarConexion(); }
@@ -311,8 +313,9 @@ namespace JaldaRex
                 }
 
             }
-            catch (Exception )
+            catch (Exception error)
             {
+                mensaje = error.Message + " --- " + error.InnerException + " --- " + sentencia;
             }
             return resultado;
 
@@ -342,8 +345,9 @@ namespace JaldaRex
 
                 guardado = true;
             }
-            catch (Exception )
+            catch (Exception error)
             {
+                mensaje = error.Message + " --- " + error.InnerException + " --- " + sentencia;
                 guardado = false;
             }
             

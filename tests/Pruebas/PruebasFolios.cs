@@ -49,6 +49,8 @@ namespace Pruebas
             Assert.Equal("B0001", BaseDatos.Valor("SELECT FOL_TIP FROM tblTipoConcepto WHERE COD_TIP = 'VTA';"));
 
             Assert.Equal("", foliaciones.DevuelveFolioGeneral(BaseDatos.Cadena, Foliaciones.TipoDeFoliacion.Modulo_PuntoDeVenta, true, "DEV"));
+            // El folio que otra llamada pide después no borra el mensaje de esta
+            new Foliaciones().DevuelveFolioGeneral(BaseDatos.Cadena, Foliaciones.TipoDeFoliacion.Modulo_PuntoDeVenta, false, "VTA");
             Assert.StartsWith("Folio inválido para el concepto DEV", foliaciones.MensajeDevuelto);
         }
 

@@ -76,6 +76,20 @@ namespace Pruebas
         }
 
         [Fact]
+        public void ConexionesGuardanElErrorDeLaSentenciaQueFalla()
+        {
+            var conexiones = typeof(WSEntradaAlmacen).Assembly.GetType("JaldaRex.Conexiones");
+            var conexion = Activator.CreateInstance(conexiones, true);
+            var mensaje = conexiones.GetField("mensaje", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Assert.False((bool)conexiones.GetMethod("ejecuta", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(conexion, new object[] { "UPDATE tblNoExiste SET A = 1;" }));
+            Assert.Contains("doesn't exist", (string)mensaje.GetValue(conexion));
+            mensaje.SetValue(conexion, "");
+            Assert.Equal("", conexiones.GetMethod("stringValor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(conexion, new object[] { "SELECT A FROM tblNoExiste;" }));
+            Assert.Contains("doesn't exist", (string)mensaje.GetValue(conexion));
+        }
+
+        [Fact]
         public void LoginValidaUsuarioClaveEstatusYMenu()
         {
             BaseDatos.Ejecuta(
